@@ -1,0 +1,11 @@
+using Melvezo;
+
+namespace LodeRunner
+{
+  /// <summary>
+  /// Base type for per-stage script modules.
+  /// </summary>
+  public class StageScript : Module
+  {
+  }
+}

@@ -1,0 +1,19 @@
+using Melvezo;
+using UnityEngine;
+using UnityEngine.UI;
+
+public class LodeRunnerDllSetting : RuntimeScriptDllSetting
+{
+    /// <summary>
+    /// Runtime scripts are compiled from this folder against every assembly in the domain.
+    /// </summary>
+    public LodeRunnerDllSetting() : base("LodeRunner/RuntimeScripts")
+    {
+        PrepareReferences();
+    }
+
+    void PrepareReferences()
+    {
+        AddAllDomainReferences();
+    }
+}

@@ -1,0 +1,14 @@
+namespace Melvezo
+{
+
+    /// <summary>
+    /// Holds no platform logic.
+    /// </summary>
+    public class Platform_iOS
+    {
+        public void NoWarning()
+        {
+
+        }
+    }
+}
