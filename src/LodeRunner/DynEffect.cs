@@ -1,5 +1,4 @@
 using Melvezo;
-using DestMath;
 using UnityEngine;
 
 namespace LodeRunner

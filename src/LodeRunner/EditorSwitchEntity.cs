@@ -1,5 +1,4 @@
 using Melvezo;
-using Melvezo.Core.Sound;
 using LodeRunner;
 using LodeRunner.Model;
 

@@ -44,7 +44,7 @@ namespace LodeRunner {
 
 			ArrangeLabel();
 			Tk2DAssistant.SetReceiver(tr.gameObject, this);
-			tr.localPosition = Coordinates.TileToWorld(Pos, layer:-1);
+			tr.localPosition = Coordinates.TileToWorld(Pos, z:-1);
 			tr.gameObject.SetActive(true);
 
 			MakeInitialiState();
@@ -129,7 +129,7 @@ namespace LodeRunner {
 				lightSprite.color = Color.white * (1.0f - Easing.CubicIn(tracker.IntervalRate01));
 			}
 
-			Vector3 fxPos = Coordinates.MapToWorld(Pos.ToVector2() + Coordinates.TILE_BOTTOM_OFFSET, layer:-3);
+			Vector3 fxPos = Coordinates.MapToWorld(Pos.ToVector2() + Coordinates.TILE_BOTTOM_OFFSET, z:-3);
 			var fx = PlaygroundEx.Play("FX_OpenDoor", fxPos);
 			// Dividing by the time scale cancels slow motion for the particles, e.g. a time scale
 			// of 0.5 gives a particle timescale of 2; at zero it falls back to 1 to avoid dividing
@@ -170,7 +170,7 @@ namespace LodeRunner {
 				if(Coordinates.IsAtExactTile(runner.Pos)) {
 					new RunnerArrived{ Pos=Pos }.Dispatch();
 					runnerArrived = true;
-					Vector3 fxPos = Coordinates.MapToWorld(runner.Pos + Coordinates.TILE_BOTTOM_OFFSET, layer:-3);
+					Vector3 fxPos = Coordinates.MapToWorld(runner.Pos + Coordinates.TILE_BOTTOM_OFFSET, z:-3);
 					var fx = PlaygroundEx.Play("FX_PlayerExited", fxPos);
 					fx.SetSharedMaterialPropertyRecursive("_Color", lightEnv.DarkColor);
 				}

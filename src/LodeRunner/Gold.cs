@@ -38,7 +38,7 @@ namespace LodeRunner {
 			Type = GoldType.Normal;
 			occupancyMap.Occupy(this, Pos);
 
-			tr.localPosition = Coordinates.TileToWorld(Pos, layer:-1);
+			tr.localPosition = Coordinates.TileToWorld(Pos, z:-1);
 			tr.gameObject.SetActive(true);
 			MakeInitialiState();
 			Transform fxTr = tr.Find("FX_Gold");
@@ -63,7 +63,7 @@ namespace LodeRunner {
 				float t = Time.time + Pos.ToVector2().x * Pos.ToVector2().y * 0.3f;
 				float y = Mathf.Sin(t * Mathf.PI) * floatingPower * 0.04f - 0.02f;
 				Vector2 v = new Vector2(0, y);
-				tr.localPosition = Coordinates.MapToWorld(Pos.ToVector2() + v, layer:-1);
+				tr.localPosition = Coordinates.MapToWorld(Pos.ToVector2() + v, z:-1);
 			}
 		}
 		
@@ -153,7 +153,7 @@ namespace LodeRunner {
 			Gold gold = occupancyMap.GetEntityAt<Gold>(Pos);
 			if (gold == null) {
 				occupancyMap.Occupy(this, Pos);
-				tr.localPosition = Coordinates.TileToWorld(Pos, layer:-1);
+				tr.localPosition = Coordinates.TileToWorld(Pos, z:-1);
 				tr.SetActive(true);
 				CheckFloating();
 				
@@ -200,7 +200,7 @@ namespace LodeRunner {
 			// While carried, effects appear at the captor's position rather than the tile the gold
 			// was last on.
 			Vector2 pos = (Captor != null ? Captor.Pos : Pos.ToVector2());
-			Vector3 fxPos = Coordinates.MapToWorld(pos + Coordinates.TILE_BOTTOM_OFFSET, layer:-3);
+			Vector3 fxPos = Coordinates.MapToWorld(pos + Coordinates.TILE_BOTTOM_OFFSET, z:-3);
 			var particle = PlaygroundEx.Play(fxName, fxPos);
 			particle.SetSharedMaterialPropertyRecursive("_Color", lightEnv.DarkColor);
 			return particle;

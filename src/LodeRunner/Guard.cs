@@ -1,11 +1,10 @@
 using UnityEngine;
 using Melvezo;
 using LodeRunner.Model;
-using LodeRunner.Model.MapData;
-using LodeRunner.Model.DB;
+using static LodeRunner.Model.MapData;
+using static LodeRunner.Model.DB;
 using System;
 using DG.Tweening;
-using DG.Tweening.Plugins.Core.PathCore;
 
 
 

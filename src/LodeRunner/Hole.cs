@@ -128,13 +128,13 @@ namespace LodeRunner {
 		}
 
 		void PlayMeltingEffect() {
-			Vector3 fxPos = Coordinates.MapToWorld(Pos.ToVector2() + Coordinates.TILE_BOTTOM_OFFSET, layer:-1);
+			Vector3 fxPos = Coordinates.MapToWorld(Pos.ToVector2() + Coordinates.TILE_BOTTOM_OFFSET, z:-1);
 			var fx = PlaygroundEx.Play("FX_MeltTile", fxPos);
 			fx.SetSharedMaterialPropertyRecursive("_Color", lightEnv.DarkColor);
 		}
 		
 		void PlayRegenEffect() {
-			Vector3 fxPos = Coordinates.MapToWorld(Pos.ToVector2() + Coordinates.TILE_BOTTOM_OFFSET, layer:-1);
+			Vector3 fxPos = Coordinates.MapToWorld(Pos.ToVector2() + Coordinates.TILE_BOTTOM_OFFSET, z:-1);
 			var fx = PlaygroundEx.Play("FX_RebuildTile", fxPos);
 			fx.SetSharedMaterialPropertyRecursive("_Color", lightEnv.DarkColor);
 

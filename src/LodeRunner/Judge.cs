@@ -1,6 +1,4 @@
 using UnityEngine;
-using Silvervine.Protocol;
-using Messages;
 using LodeRunner.Model;
   
 namespace LodeRunner

@@ -1,7 +1,6 @@
 using System;
 using UnityEngine;
 using Melvezo;
-using Melvezo.Math;
 using Vectrosity;
 
 namespace LodeRunner

@@ -1,4 +1,3 @@
-using DestMath;
 using Melvezo;
 
 namespace LodeRunner

@@ -342,7 +342,7 @@ public class OccupancyMap : ResettableEntity
 		return IsThere<Guard>(next) && map.Blocks[next] == BlockType.Space;
 	}
 
-	public bool IsPathBlocked(PointI pos, MoveAspect aspect, bool guardAware)
+	public bool IsPathBlocked(PointI pos, MoveAspect aspect, bool guardAware = false)
 	{
 		if (!IsInsideMap(pos))
 			return true;
@@ -369,7 +369,7 @@ public class OccupancyMap : ResettableEntity
 	/// Not just the negation of IsPathBlocked: an in-bounds tile opens only when it is Space,
 	/// Ladder, Bar or an empty hole.
 	/// </summary>
-	public bool IsPathOpened(PointI pos, MoveAspect aspect, bool guardAware)
+	public bool IsPathOpened(PointI pos, MoveAspect aspect, bool guardAware = false)
 	{
 		if (!IsInsideMap(pos))
 			return false;

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using UnityEngine;
-using DestMath;
 using Melvezo;
 
 namespace LodeRunner
@@ -69,7 +68,7 @@ public class PathFinder : ResettableEntity
 	OccupancyMap occupancyMap;
 
 	List2D<Node> nodes = new List2D<Node>();
-	PriorityQueue<int, Node> queue = new PriorityQueue<int, Node>();
+	Melvezo.PriorityQueue<int, Node> queue = new Melvezo.PriorityQueue<int, Node>();
 
 	public PathFinder()
 	{

@@ -1,6 +1,5 @@
 using Vectrosity;
 using UnityEngine;
-using DestMath;
 using Melvezo;
 
 namespace LodeRunner

@@ -625,7 +625,7 @@ namespace LodeRunner {
         [Handler]
         private void Handler(Judge.GoldCaptured msg) {
             // Gold capture is broadcast, so only this guard's own capture is applied.
-            if (msg.Captor == (Entity)this) {
+            if (msg.Captor == (EntityBase)this) {
                 CarriedGold = msg.Gold;
                 Spine.SetSkin(Character.Skin + "_gotgold");
                 goldFx = PlaygroundEx.Play("FX_GoldGuard", Spine.RootTr, Coordinates.MapToWorld(new Vector2(0, -0.3f), 0));
@@ -663,7 +663,7 @@ namespace LodeRunner {
         /// </summary>
         [Handler]
         private void Handler(Runner.Attacked msg) {
-            if (msg.Target == (Entity)this) {
+            if (msg.Target == (EntityBase)this) {
                 Boom();
                 Fsm.SwitchTo(State.WaitingToRevive);
             }
@@ -675,7 +675,7 @@ namespace LodeRunner {
         [Handler]
         private void Handler(Judge.RunnerCatched msg) {
             // Only runners that can disguise after being caught remove the catching guard.
-            if (msg.Catcher == (Entity)this && Runner.HasSpecialty(CharacterSpecialty.CanDisguiseIfCaughtByGuard)) {
+            if (msg.Catcher == (EntityBase)this && Runner.HasSpecialty(CharacterSpecialty.CanDisguiseIfCaughtByGuard)) {
                 isTaken = true;
                 Fsm.SwitchTo(State.WaitingToRevive);
             }
@@ -944,7 +944,7 @@ namespace LodeRunner {
         [FSM(State.HoppingUp)]
         [FSM(State.HoppingDown)]
         private void Hopping(SpineAssistant.AnimationCompleted msg) {
-            if (msg.Filter != (Entity)this) {
+            if (msg.Filter != (EntityBase)this) {
                 return;
             }
             switch (SpineMotionUtil.From(msg.AnimName)) {

@@ -1,6 +1,4 @@
 using UnityEngine;
-using Silvervine.Protocol;
-using Messages;
 using Vectrosity;
 using Melvezo;
 
@@ -17,7 +15,7 @@ namespace LodeRunner
     [Melvezo.PrefabPool(Prefab="TextPlateLabel", Parent="2DRoot/TextPanel")]
     UILabel label = null;
     
-    Melvezo.PointI pos = null;
+    Melvezo.PointI pos = default;
     
     string text = null;
 

@@ -2,7 +2,7 @@ using Melvezo;
 using LodeRunner.Common;
 using LodeRunner.Model;
 using Newtonsoft.Json;
-using Runner;
+using static LodeRunner.Runner;
 using System.Collections.Generic;
 using System.IO;
 using UnityEngine;

@@ -1,6 +1,4 @@
 using UnityEngine;
-using Silvervine.Protocol;
-using Messages;
 using Melvezo;
 using LodeRunner.Model;
 

@@ -1,6 +1,4 @@
 using UnityEngine;
-using Silvervine.Protocol;
-using Messages;
 using System.Collections;
 using System.Collections.Generic;
 using Melvezo;

@@ -1,6 +1,4 @@
 using UnityEngine;
-using Silvervine.Protocol;
-using Messages;
 using System;
 using Priority_Queue;
 using Spine.Unity;

@@ -248,7 +248,7 @@ namespace Melvezo {
         private void BlitToFrameTexture(RenderTexture src, RenderTexture dest) {
             // Draws the Area rectangle of src over the whole of dest, then reads dest back into
             // frameTex while dest is still active.
-            dest.PushActive();
+            RenderTextureEx.PushActive(dest);
             this.blitMat.SetTexture("_MainTex", src);
 
             GL.PushMatrix();

@@ -1,4 +1,3 @@
-using Melvezo.Sugar;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -250,7 +249,7 @@ namespace Melvezo
                 return false;
             }
             GameSystem.Request(
-                new SettleBundleRequest() { BundleName = bundleName }
+                new SettleBundleRequest() { BundleName = bundleName }, null
                 );
             return true;
         }

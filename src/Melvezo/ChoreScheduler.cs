@@ -5,7 +5,6 @@ using System.Linq;
 using Debug = UnityEngine.Debug;
 using Stopwatch = System.Diagnostics.Stopwatch;
 
-using ObjectPool;
 
 namespace Melvezo
 {

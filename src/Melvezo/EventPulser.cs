@@ -13,7 +13,7 @@ namespace Melvezo
         {
             this.TargetEvent = targetEvent;
 
-            this.timer = new Timer();
+            this.timer = new System.Timers.Timer();
             // Period is in milliseconds and must be above zero, or this setter throws.
             this.timer.Interval = period;
             this.timer.AutoReset = true;
@@ -46,6 +46,6 @@ namespace Melvezo
         }
 
 
-        private Timer timer;
+        private System.Timers.Timer timer;
     }
 }

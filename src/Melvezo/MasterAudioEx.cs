@@ -1,6 +1,5 @@
 using DarkTonic.MasterAudio;
 
-using Collector = Melvezo.MonoBehaviourCollector;
 
 using UnityEngine;
 

@@ -98,7 +98,7 @@ namespace Melvezo {
 			bootstrap.EndHook();
 			GameSystem.Dispatch(new Quitting());
 			GameSystem.UnregisterAllModules();
-			EntitySystem.Cleanup(shutdown: true);
+			EntitySystem.Cleanup(debug: true);
 			if(EditorSystemCleanHook != null) {
 				EditorSystemCleanHook();
 			}

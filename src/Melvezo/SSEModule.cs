@@ -5,6 +5,7 @@ using System.IO;
 using System.Reflection;
 using UnityEngine;
 using SilvervineServerEngine;
+using SLogLevel = SilvervineServerEngine.LogLevel;
 
 namespace Melvezo
 {
@@ -33,7 +34,7 @@ namespace Melvezo
         // To check manual repair mode
         public bool UseManualRepair = false;
         public long SessionId = 0;
-        public LogLevel SseLogLevel = LogLevel.Error;
+        public SLogLevel SseLogLevel = SLogLevel.Error;
 
         #region Client Message Sender
         public class Opened : MessageBase
@@ -417,7 +418,7 @@ namespace Melvezo
         #endregion
 
         #region Connection Callback
-        void IConnectionCallback.DebugLog(LogLevel lv, string msg)
+        void IConnectionCallback.DebugLog(SLogLevel lv, string msg)
         {
             // Messages below the configured level are dropped; Error is the default.
             if(lv < SseLogLevel)
@@ -426,12 +427,12 @@ namespace Melvezo
             var now = DateTime.Now;
             switch (lv)
             {
-                case LogLevel.Debug:
-                case LogLevel.Info:
+                case SLogLevel.Debug:
+                case SLogLevel.Info:
                     Debug.Log("[Silvervine] " + now.ToLongTimeString() + ": " + lv + ":" + msg);
                     break;
-                case LogLevel.Warn:
-                case LogLevel.Error:
+                case SLogLevel.Warn:
+                case SLogLevel.Error:
                     Debug.LogWarning("[Silvervine] " + now.ToLongTimeString() + ": " + msg);
                     break;
             }

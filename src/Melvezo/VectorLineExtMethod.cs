@@ -1,6 +1,5 @@
 using UnityEngine;
 using Vectrosity;
-using UnityEngine.UI;
 
 
 namespace Melvezo

@@ -13,7 +13,7 @@ using System.Text;
 
 namespace Melvezo 
 {
-    public class PipeChannel : IChannel
+    public class TcpChannel : IChannel
     {
         public string Id { get; private set; }
         public bool IsConnected { get { return (curState == State.Opened); } }
@@ -43,7 +43,7 @@ namespace Melvezo
             ClosedGracefully
         }
 
-        static PipeChannel()
+        static TcpChannel()
         {
             closeSignalBytes = BitConverter.GetBytes((int)Signal.Close);
         }
@@ -70,7 +70,7 @@ namespace Melvezo
         private static byte[] closeSignalBytes;
 
 
-        public PipeChannel()
+        public TcpChannel()
         {
         }
 
@@ -270,7 +270,7 @@ namespace Melvezo
 
                     headerValue = BitConverter.ToInt32(headerBuffer, 0);
 
-                    if (headerValue == (int)PipeChannel.Signal.Close)
+                    if (headerValue == (int)TcpChannel.Signal.Close)
                     {
                         curState = State.ClosedGracefully;
                         return;

@@ -10,7 +10,7 @@ using System.Collections;
 
 namespace Melvezo
 {
-    public class PipeChannelConnector
+    public class TcpChannelConnector
     {
         public class Connected : MessageBase
         {
@@ -30,7 +30,7 @@ namespace Melvezo
 
         public TcpChannel Channel { get; private set; }
 
-        public PipeChannelConnector()
+        public TcpChannelConnector()
         {
         }
 

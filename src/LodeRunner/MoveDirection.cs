@@ -1,0 +1,14 @@
+namespace LodeRunner
+{
+    public enum MoveDirection
+    {
+        Left,
+        Right,
+        Up,
+        Down,
+        LeftUp,
+        LeftDown,
+        RightUp,
+        RightDown,
+    }
+}

@@ -1,0 +1,9 @@
+namespace LodeRunner
+{
+    public enum StageState
+    {
+        Playing,
+        Cleared,
+        Failed,
+    }
+}

@@ -1,0 +1,10 @@
+namespace Melvezo {
+	public enum PlatformKind {
+		Etc,
+		Windows,
+		OSX,
+		Android,
+		IOS,
+		WebGL,
+	}
+}
