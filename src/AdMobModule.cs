@@ -1,7 +1,7 @@
-using Melvezo;
-
 // Stands in for the ad service module: this build has no ad service, so no ad ever loads and
 // ShowInterstitial always fails; callers take their no-ad path.
+using Melvezo;
+
 /// <summary>
 /// Interstitial and rewarded-video ads. Load results come as InterstitialLoadFinished, and a shown
 /// interstitial ends with InterstitialClosed.

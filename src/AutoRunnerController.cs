@@ -1,5 +1,3 @@
-using System.Collections.Generic;
-
 using Melvezo;
 using LodeRunner;
 

@@ -1,6 +1,5 @@
 using Melvezo;
 using Melvezo.ECS;
-using Silvervine;
 using UnityEngine;
 using LodeRunner;
 using LodeRunner.Model;

@@ -6,6 +6,7 @@ using LodeRunner;
 using LodeRunner.Common;
 using LodeRunner.Protocol;
 using UnityEngine;
+using Model = LodeRunner.Model;
 
 /// <summary>
 /// Championship stage list: stage orders 1001..1999 with per-stage leaderboard ranks fetched from

@@ -3,6 +3,7 @@ using Melvezo;
 using LodeRunner;
 using LodeRunner.Common;
 using UnityEngine;
+using Model = LodeRunner.Model;
 
 /// <summary>
 /// Character picker listing every character with a sprite; locked characters are shown darkened and

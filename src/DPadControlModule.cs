@@ -416,12 +416,12 @@ public class DPadControlModule : ControlModeModule
         // Z takes precedence over X when both are held. Holding no arrow prefers a straight dig.
         if (InputModule.GetKey(KeyCode.Z))
         {
-            if (runnerController.Dig(isLeft: true, preferStraight: !moving))
+            if (runnerController.Dig(isLeft: true, tryIfFail: !moving))
                 dugAnything = false;
         }
         else if (InputModule.GetKey(KeyCode.X))
         {
-            if (runnerController.Dig(isLeft: false, preferStraight: !moving))
+            if (runnerController.Dig(isLeft: false, tryIfFail: !moving))
                 dugAnything = false;
         }
 
@@ -521,7 +521,7 @@ public class DPadControlModule : ControlModeModule
             var isLeft = digDowneds[0];
             // Any lit arrow counts as moving, which makes the dig prefer a non-straight direction.
             var moving = dpadButtons[0].Pressed || dpadButtons[1].Pressed || dpadButtons[2].Pressed || dpadButtons[3].Pressed;
-            if (runnerController.Dig(isLeft, preferStraight: !moving))
+            if (runnerController.Dig(isLeft, tryIfFail: !moving))
             {
                 MasterAudio.PlaySound("DPad_Touch");
                 Vibration.Play(VibrationOptions.ButtonPressed);

@@ -4,7 +4,6 @@ using Melvezo;
 using DG.Tweening;
 using LodeRunner.Common;
 using LodeRunner.Model;
-using Silvervine.Protocol;
 using UnityEngine;
 
 /// <summary>

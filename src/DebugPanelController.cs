@@ -3,13 +3,11 @@ using System.Collections;
 using Melvezo;
 using DG.Tweening;
 using DarkTonic.MasterAudio;
-using InControl;
 using LodeRunner;
 using LodeRunner.Common;
-using LodeRunner.Exit;
+using static LodeRunner.Exit;
 using LodeRunner.Model;
-using LodeRunner.Stage;
-using Silvervine.Protocol.NET;
+using static LodeRunner.Stage;
 using UnityEngine;
 using Model = LodeRunner.Model;
 
@@ -128,7 +126,7 @@ public class DebugPanelController : Module
     [Handler("DebugPanel/PrevStageButton")]
     private void Handler_PrevStageButton(UIAssistant.Clicked msg)
     {
-        int stageNumber = this.stageNumberInput.value.ToInt() - 1;
+        int stageNumber = this.stageNumberInput.value.ToInt(0) - 1;
         GoToStage(stageNumber);
     }
 
@@ -138,7 +136,7 @@ public class DebugPanelController : Module
     [Handler("DebugPanel/NextStageButton")]
     private void Handler_NextStageButton(UIAssistant.Clicked msg)
     {
-        int stageNumber = this.stageNumberInput.value.ToInt() + 1;
+        int stageNumber = this.stageNumberInput.value.ToInt(0) + 1;
         GoToStage(stageNumber);
     }
 

@@ -1,5 +1,4 @@
 using UnityEngine;
-using DestMath;
 using Melvezo;
 using System.ComponentModel;
 using System;

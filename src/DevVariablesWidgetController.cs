@@ -285,7 +285,7 @@ public class DevVariablesWidgetController : Module
 
             // Only one of the three controls is set per item, so the first non-null one is the
             // control that carries the UIAssistant.
-            var uiAssistant = (Component)item.Slider ?? item.Toggle ?? item.PopupList;
+            var uiAssistant = (Component)item.Slider ?? (Component)item.Toggle ?? item.PopupList;
             var assistant = uiAssistant.GetComponent<UIAssistant>();
             // Event filters are the variable's FullName; FindVariableByUIFilter expects them to
             // arrive prefixed with PREFIX.

@@ -4,7 +4,6 @@ using LodeRunner;
 using LodeRunner.Common;
 using LodeRunner.Model;
 using NPA;
-using Silvervine.Client;
 using SilvervineServerEngine;
 using System;
 using System.IO;
@@ -293,18 +292,18 @@ public class LodeRunnerBootstrap : Bootstrap
 		config.LoadBuildConfig();
 
 		ConfigAsset commonConfigAsset = Resources.Load<ConfigAsset>("CommonConfig");
-		config.Load(commonConfigAsset, ifAbsent: false);
+		config.Load(commonConfigAsset, overwrite: true);
 
 		string variant = config["Variant"];
 		// The variant asset name is built from config, so Variant "A" loads "VariantAConfig".
 		ConfigAsset variantConfigAsset = Resources.Load<ConfigAsset>("Variant" + variant + "Config");
-		config.Load(variantConfigAsset, ifAbsent: false);
+		config.Load(variantConfigAsset, overwrite: true);
 
 		if (GameSystem.IsConfigOn("PersonalDev") == true)
 		{
 			ConfigAsset personalDevConfig = Resources.Load<ConfigAsset>("PersonalDevConfig");
 			if (personalDevConfig != null)
-				config.Load(personalDevConfig, ifAbsent: false);
+				config.Load(personalDevConfig, overwrite: true);
 			else
 				UnityEngine.Debug.LogWarning("There exist No PersonalDevConfig.asset");
 		}
@@ -319,7 +318,7 @@ public class LodeRunnerBootstrap : Bootstrap
 		UnityLogOutput.Register();
 
 		if (GameSystem.IsConfigOn("EnableFileLog", false))
-			FileLogOutput.Register(Path.Combine(Application.dataPath, "../Logs/Log.txt"), truncate: true);
+			FileLogOutput.Register(Path.Combine(Application.dataPath, "../Logs/Log.txt"));
 
 		if (GameSystem.IsConfigOn("EnableSheetLog", false))
 		{

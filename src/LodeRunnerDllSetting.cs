@@ -1,6 +1,5 @@
 using Melvezo;
 using UnityEngine;
-using UnityEngine.UI;
 
 public class LodeRunnerDllSetting : RuntimeScriptDllSetting
 {

@@ -3,10 +3,10 @@ using System.Collections.Generic;
 using UnityEngine;
 using DarkTonic.MasterAudio;
 using Melvezo;
-using Silvervine.Protocol.NET;
 using LodeRunner;
 using LodeRunner.Protocol;
 using LodeRunner.Model;
+using Model = LodeRunner.Model;
 
 /// <summary>
 /// Options screen shared by the title, stage selection, stage and editor panels. Each opener shows

@@ -2,7 +2,6 @@ using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
 using Melvezo;
-using Silvervine.Protocol.NET;
 using LodeRunner;
 using LodeRunner.Common;
 using LodeRunner.Model;

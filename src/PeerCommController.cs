@@ -3,6 +3,7 @@ using System;
 using LodeRunner;
 using Melvezo;
 using ExitGames.Client.Photon;
+using Model = LodeRunner.Model;
 
 
 public class PeerCommController : Module

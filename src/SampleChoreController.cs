@@ -174,7 +174,7 @@ public class SampleChoreController : global::Melvezo.Module
 		
 		GameSystem.DelayedDispatch(1.0f, msg03);
 		
-		var w03 = WaitFor.Messages<Message01, Message02, Message03>("Login_Button", "Server");
+		var w03 = WaitFor.Messages<Message01, Message02, Message03>("Login_Button", "Server", null);
 		yield return w03;
 		
 		// [메시지 대기의 방법]

@@ -6,7 +6,6 @@ using LodeRunner.Common;
 using LodeRunner.Protocol;
 using LodeRunner.Model;
 using DG.Tweening;
-using DestMath;
 using UnityEngine;
 
 /// <summary>

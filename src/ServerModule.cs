@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using Melvezo;
 using LodeRunner;
 using UnityEngine;
+using Model = LodeRunner.Model;
+using Protocol = LodeRunner.Protocol;
 
 
 public class ServerModule : Module

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using UnityEngine;
 using Melvezo;
 using LodeRunner;
+using Model = LodeRunner.Model;
 
 
 public class SpineEventResolver : Module

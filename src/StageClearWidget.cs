@@ -242,8 +242,8 @@ public class StageClearWidget : StageFinishedWidgetBase
     {
         UnlockCharactersSnapshot.Clear();
         UnlockMenusSnapshot.Clear();
-        UnlockCharactersSnapshot.AddRange(Storage.UnlockCharacters);
-        UnlockMenusSnapshot.AddRange(Storage.UnlockMenus);
+        UnlockCharactersSnapshot.UnionWith(Storage.UnlockCharacters);
+        UnlockMenusSnapshot.UnionWith(Storage.UnlockMenus);
     }
 
     //
@@ -604,7 +604,7 @@ public class StageClearWidget : StageFinishedWidgetBase
             else
             {
                 var dialog = NotificationUIModule.ShowDialog(I17N.GetText("id1660"),
-                                                             initialValue: false);
+                                                             acceptOnly: false);
                 yield return dialog;
                 tryReport = dialog.Req.Result;
             }
@@ -910,7 +910,7 @@ public class StageClearWidget : StageFinishedWidgetBase
                 if (!req.Success || req.UserMap == null || string.IsNullOrEmpty(req.UserMap.Data))
                 {
                     var dialog = NotificationUIModule.ShowDialog(I17N.GetText("id1615"),
-                                                                 initialValue: false);
+                                                                 acceptOnly: false);
                     yield return dialog;
                     if (dialog.Req.Result)
                         continue;

@@ -4,6 +4,7 @@ using UnityEngine;
 using LodeRunner;
 using Random = UnityEngine.Random;
 using System.Collections;
+using Model = LodeRunner.Model;
 
 /// <summary>
 /// Drives stage-level direction: the exit-opening camera move once all gold is taken, the hurry
@@ -210,7 +211,7 @@ public class StageDirector : Module
     }
 
     tracker.Reset(1f);
-    while (!tracker.IsIntervalOver && !stagePanelController.IsPaused && stage.StageState == Stage.State.Gaming)
+    while (!tracker.IsIntervalOver && !stagePanelController.IsPaused && stage.StageState == StageState.Playing)
     {
       // Three full cosine cycles over one second. Rounding turns them into a hard on/off blink,
       // for example t = 0.8 rounds to 1.
@@ -240,7 +241,7 @@ public class StageDirector : Module
     new CueAlarm { MuteSound = false }.Dispatch(null);
     MasterAudio.ChangePlaylistByName("TimeOut");
 
-    while (stage.StageState == Stage.State.Gaming)
+    while (stage.StageState == StageState.Playing)
     {
       var spawned = SpawnTimePunisher();
       if (spawned) MasterAudio.PlaySound("PunisherAppear");

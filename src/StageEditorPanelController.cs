@@ -4,10 +4,8 @@ using DarkTonic.MasterAudio;
 using Melvezo;
 using LodeRunner;
 using LodeRunner.Common;
-using LodeRunner.Common.PublicAPI;
 using LodeRunner.Model;
 using Newtonsoft.Json;
-using Silvervine.Protocol;
 using UnityEngine;
 using DialogRequest = NotificationUIModule.DialogRequest;
 
@@ -68,7 +66,7 @@ public class StageEditorPanelController : Module
 
 	public override void OnRegistered()
 	{
-		panel.ActivateDepthExclusively();
+		panel.ActivateDepthExclusively(true);
 		UIHelper.CacheButtonDefaultColor(panel);
 
 		toolToggles = toolParentTr.FindChilds<UIToggle>();
@@ -101,7 +99,7 @@ public class StageEditorPanelController : Module
 			stageEditor.RefreshSelectedEntity();
 		}
 
-		if (transitionModule.State == TransitionModuleState.Idle)
+		if (transitionModule.State == TransitionState.Out)
 		{
 			TransitionUIModule.Focus(TransitionDirection.In, 1f, Vector2.zero);
 		}
@@ -411,6 +409,6 @@ public class StageEditorPanelController : Module
 		var hasPlayerStart = stageEditor.IsInstalled<EditorRunnerStart>();
 		var hasExit = stageEditor.IsInstalled<EditorExit>();
 		var enabled = hasPlayerStart && hasExit;
-		testPlayButton.SetDisabledColor(!enabled);
+		UIHelper.SetDisabledColor(testPlayButton, !enabled);
 	}
 }

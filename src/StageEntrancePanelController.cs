@@ -147,7 +147,7 @@ public class StageEntrancePanelController : Module
 
 		InputBlockModule.AllowInput();
 
-		characterSelectionPanelController.Open(useTransition: false);
+		characterSelectionPanelController.Open(withScreenCover: false);
 	}
 
 	[Handler]
@@ -176,7 +176,7 @@ public class StageEntrancePanelController : Module
 			if (Storage.AccGoldCollected >= StageOptions.ChampionStagePlayCost)
 			{
 				Storage.AccGoldCollected -= StageOptions.ChampionStagePlayCost;
-				UIHelper.RefreshGoldLabel(goldLabels, ref goldLabelAnimChore);
+				UIHelper.RefreshGoldLabel(goldLabels, ref goldLabelAnimChore, false);
 				yield return WaitFor.Seconds(1f);
 			}
 			else

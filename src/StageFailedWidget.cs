@@ -1,15 +1,11 @@
 using System.Collections;
 using DarkTonic.MasterAudio;
-using DestMath;
 using Melvezo;
 using Spine;
 using Spine.Unity;
 using UnityEngine;
 using LodeRunner;
 using LodeRunner.Model;
-using LodeRunner.Entity;
-using Security;
-using TDS;
 using Vectrosity;
 using DG;
 

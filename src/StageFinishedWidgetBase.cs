@@ -11,7 +11,6 @@ using LodeRunner;
 using UnityEngine;
 
 using ParticlePlayground;
-using TDS;
 using Event = Spine.Event;
 
 /// <summary>
@@ -88,7 +87,7 @@ public abstract class StageFinishedWidgetBase : ResettableEntity
 		Chores.Add(chore);
 		return chore;
 	}
-    protected Transform SpawnSpine(CharacterRow character, Transform parentTr, string animationName, bool loop)
+    protected Transform SpawnSpine(CharacterRow character, Transform parentTr, string animationName, bool loop = true)
     {
         // Returns null for a missing character or a missing prefab, so callers must check the
         // result.

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using UnityEngine;
 using Melvezo;
 using LodeRunner;
+using Model = LodeRunner.Model;
 
 /// <summary>
 /// Base for stage lists that show only stages whose Order falls in a given range, scrolled to the

@@ -3,8 +3,6 @@ using System.Collections.Generic;
 
 using Melvezo;
 
-using Silvervine;
-using Silvervine.Protocol;
 
 using UnityEngine;
 

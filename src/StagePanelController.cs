@@ -6,6 +6,7 @@ using UnityEngine.Profiling;
 using Melvezo;
 using DarkTonic.MasterAudio;
 using LodeRunner;
+using Model = LodeRunner.Model;
 
 /// <summary>
 /// In-stage HUD: stage title intro, pause menu with guide text, clear/fail results, FPS and memory
@@ -265,7 +266,7 @@ public class StagePanelController : Module
 		}
 
 		// Wait until transition end
-		if(transitionModule.State == TransitionState.HasHole)
+		if(transitionModule.State == TransitionState.Out)
 		{
 			TransitionUIModule.Focus(TransitionDirection.In, 0.7f, Vector2.zero);
 			yield return WaitFor.Message<TransitionUIModule.Ended>();

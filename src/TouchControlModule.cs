@@ -6,6 +6,7 @@ using LodeRunner;
 using UnityEngine;
 using tk2dRuntime;
 using MoveAspect = LodeRunner.MoveAspect;
+using Model = LodeRunner.Model;
 
 public class TouchControlModule : ControlModeModule
 {

@@ -239,7 +239,7 @@ public class TransitionUIModule : Module
     /// <summary>
     /// Returns false when no TransitionUIModule is registered.
     /// </summary>
-    public static bool Focus(TransitionDirection direction, float time, Vector2 pos)
+    public static bool Focus(TransitionDirection direction, float time, Vector2 pos = default(Vector2))
     {
         TransitionUIModule mod = GameSystem.FindModule<TransitionUIModule>();
         if(mod == null)

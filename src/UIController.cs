@@ -1,5 +1,4 @@
 using UnityEngine;
-using MelvezoDebugging;
 using Melvezo;
 
 /// <summary>

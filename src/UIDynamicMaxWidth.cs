@@ -1,5 +1,4 @@
 using UnityEngine;
-using DestMath;
 
 /// <summary>
 /// Keeps the label's overflow width equal to SizeFrom's width plus SizeOffset. It runs in edit mode

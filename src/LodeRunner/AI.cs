@@ -55,7 +55,7 @@ namespace LodeRunner
 
 			// ensure alignment
 			if (farthest.y == runnerPos.y)
-				farthest.y += RandomEx.CoinToss() ? map.Data.Size.x : -map.Data.Size.x;
+				farthest.y += RandomEx.CoinToss() ? map.Data.Size.y : -map.Data.Size.y;
 
 			// clamp
 			farthest.x = Mathf.Clamp(farthest.x, 0, map.Data.Size.x - 1);

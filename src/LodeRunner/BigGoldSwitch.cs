@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using DarkTonic.MasterAudio;
 using Melvezo;
 using ParticlePlayground;
+using UnityEngine;
 
 namespace LodeRunner
 {

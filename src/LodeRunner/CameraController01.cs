@@ -45,9 +45,9 @@ namespace LodeRunner
         }
 
         /// <summary>
-        /// Camera position in world units.
+        /// Camera position (x, y) in world units; the camera keeps its z.
         /// </summary>
-        public Vector3 CameraPos { get; set; }
+        public Vector2 CameraPos { get; set; }
 
         /// <summary>
         /// 0..1; mapped exponentially onto the camera zoom factor.
@@ -79,7 +79,7 @@ namespace LodeRunner
             lookTime = 0f;
 
             MeasureUpdate();
-            CameraPos = BoundToArea(GetTargetPos(camera.transform.localPosition.z));
+            CameraPos = BoundToArea(GetTargetPos());
             return true;
         }
 
@@ -105,11 +105,12 @@ namespace LodeRunner
             else
                 lookTime = 0f;
 
-            Vector3 target = BoundToArea(GetTargetPos(CameraPos.z));
+            Vector2 target = BoundToArea(GetTargetPos());
             // FollowRate is the share of the remaining distance closed per second.
             float rate = 1f - Mathf.Exp(-CameraOptions.FollowRate * dt);
-            CameraPos = Vector3.Lerp(CameraPos, target, rate);
-            camera.transform.localPosition = CameraPos;
+            CameraPos = Vector2.Lerp(CameraPos, target, rate);
+            Vector3 camPos = camera.transform.localPosition;
+            camera.transform.localPosition = new Vector3(CameraPos.x, CameraPos.y, camPos.z);
         }
         //@}
 
@@ -131,7 +132,7 @@ namespace LodeRunner
         /// The runner's tile centre, moved in the look direction once the runner has looked for
         /// LookBeginTime; the look distance reaches MaxLookDistance tiles after MaxLookReachTime.
         /// </summary>
-        Vector3 GetTargetPos(float z)
+        Vector2 GetTargetPos()
         {
             Vector2 mapPos = runner.Pos + Coordinates.TILE_CENTER_OFFSET;
 
@@ -148,13 +149,14 @@ namespace LodeRunner
                 }
             }
 
-            return Coordinates.MapToWorld(mapPos, z);
+            Vector3 world = Coordinates.MapToWorld(mapPos);
+            return new Vector2(world.x, world.y);
         }
 
         /// <summary>
         /// Moves a camera position so the view stays inside EntireAreaRect.
         /// </summary>
-        Vector3 BoundToArea(Vector3 pos)
+        Vector2 BoundToArea(Vector2 pos)
         {
             RectF area = EntireAreaRect;
             RectF view = new RectF();
@@ -163,7 +165,7 @@ namespace LodeRunner
             view.Bound(area);
 
             PointF center = view.Center;
-            return new Vector3(center.x * Coordinates.PIXEL_TO_METER, center.y * Coordinates.PIXEL_TO_METER, pos.z);
+            return new Vector2(center.x * Coordinates.PIXEL_TO_METER, center.y * Coordinates.PIXEL_TO_METER);
         }
 
         /// <summary>

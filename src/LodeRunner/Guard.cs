@@ -2,7 +2,6 @@ using UnityEngine;
 using Melvezo;
 using LodeRunner.Model;
 using static LodeRunner.Model.MapData;
-using static LodeRunner.Model.DB;
 using System;
 using DG.Tweening;
 
@@ -162,7 +161,7 @@ namespace LodeRunner
             DeployInfo = info;
             // Character data is looked up by the deployment row's PlayAttr; without a match the
             // guard is not set up and false is returned.
-            Character = CharacterTable.Find(DeployInfo.Row.PlayAttr);
+            Character = DB.CharacterTable.Find(DeployInfo.Row.PlayAttr);
             if (Character == null)
             {
                 Debug.LogError("Guard.InitializeView(): Can't find the Character: " + DeployInfo.Row.PlayAttr);

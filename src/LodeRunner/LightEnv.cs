@@ -47,7 +47,7 @@ namespace LodeRunner
             // the reverse order would leave the material unset.
             PrepareLight(Row);
             SetLight();
-            DarkColor = Row.DarkColor.FromARGB();
+            DarkColor = ColorEx.FromARGB(Row.DarkColor);
 
             EndSetup();
         }

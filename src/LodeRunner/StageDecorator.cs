@@ -275,7 +275,7 @@ namespace LodeRunner
                     minYDic[x] = minYDic[minX];
 
                 if (x > maxX)
-                    minYDic[x] = maxYDic[maxX];
+                    minYDic[x] = minYDic[maxX];
 
                 if (x < minX)
                     maxYDic[x] = maxYDic[minX];
@@ -1807,8 +1807,8 @@ namespace LodeRunner
                     int sy = rect.top - occupy.y;
 
 
-                    if (sx < 0 || sx > size.x - 1 &&
-                        sy < 0 && sy > size.y - 1 ||
+                    if (sx < 0 || sx > size.x - 1 ||
+                        sy < 0 || sy > size.y - 1 ||
                         !IsTileKind(0, sx, sy, defaultBackStandTile) &&
                         !IsTileKind(0, sx, sy, roofCornerTile) &&
                         !IsTileKind(0, sx, sy, meltedBrickTile))

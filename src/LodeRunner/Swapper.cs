@@ -167,7 +167,7 @@ namespace LodeRunner
     {
       // Effects are placed at the top edge of the tile, and only the Swapper icon child is left
       // visible.
-      var fx = fxName.Play(Coordinates.MapToWorld(Pos.ToVector2() + Coordinates.TILE_TOP_OFFSET));
+      var fx = PlaygroundEx.Play(fxName, Coordinates.MapToWorld(Pos.ToVector2() + Coordinates.TILE_TOP_OFFSET));
       fx.transform.SetPrefixedChildrenActive("TileIcon_", false);
       fx.transform.SetChildActiveByName("TileIcon_Swapper", true);
       return fx;

@@ -46,7 +46,7 @@ namespace LodeRunner
               
     void ArrangeLabel()
     {
-      var prefab = label.GetOriginal();
+      var prefab = PrefabPool.GetOriginal(label);
       label.text = text;
       // Tints the prefab's own label color by the stage darkness, so the authored color is kept
       // under the light level.

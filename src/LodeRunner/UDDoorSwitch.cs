@@ -211,7 +211,7 @@ namespace LodeRunner
     
     ParticlePlayground.PlaygroundParticlesC PlayFX(string fxName)
     {
-      var fx = fxName.Play(Coordinates.MapToWorld(Pos.ToVector2() + Coordinates.TILE_TOP_OFFSET));
+      var fx = PlaygroundEx.Play(fxName, Coordinates.MapToWorld(Pos.ToVector2() + Coordinates.TILE_TOP_OFFSET));
       fx.transform.SetPrefixedChildrenActive("TileIcon_", false);
       fx.transform.SetChildActiveByName("TileIcon_DoorOpen", true);
       return fx;

@@ -47,7 +47,7 @@ namespace LodeRunner
       // The prefab is applied with the still variant so the wire starts at rest.
       data.Set("SkeletonAnimation.AnimationName", stopAnim);
       
-      tr.gameObject.Apply(data);
+      KeyDataComponent.Apply(tr.gameObject, data);
       
       var mapPos = data.GetVector2("#MapPos");
       tr.localPosition = Coordinates.MapToWorld(mapPos, 1f);

@@ -142,8 +142,16 @@ namespace Melvezo {
 		public EntityListingAttribute() {
 		}
 
-		public EntityListingAttribute(Type[] listingAsTypes) {
+		public EntityListingAttribute(params Type[] listingAsTypes) {
 			ListingAsTypes = listingAsTypes ?? new Type[0];
+		}
+	}
+
+	public static class EntityBaseExtMethod {
+		public static void SafeCleanup(this EntityBase entity) {
+			if(entity != null) {
+				entity.Cleanup();
+			}
 		}
 	}
 }

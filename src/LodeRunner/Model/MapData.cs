@@ -240,8 +240,8 @@ namespace LodeRunner.Model
 
         /// <summary>
         /// Order matters. ParseSpecialL2Blocks reads Blocks and overwrites special cells with
-        /// bricks. ParseBlockInfoes then sees those cells as non-Space and attaches the special
-        /// tile's row. Validate counts SpecialL2Blocks, so it must run last.
+        /// Solid or Space. ParseBlockInfoes then sees the Solid ones as non-Space and attaches the
+        /// special tile's row. Validate counts SpecialL2Blocks, so it must run last.
         /// </summary>
         public void Parse(bool doValidation = true)
         {
@@ -505,9 +505,10 @@ namespace LodeRunner.Model
 						info.Flags = (tk2dTileFlags)(fullValue & FLAG_MASK);
                         SpecialL2Blocks[x, y] = info;
 
-                        // The grid cell becomes a Brick, or a UDBrick where IsOverrideBrick holds.
-                        // The real type is kept only in SpecialL2Blocks.
-                        Blocks[x, y] = BlockTypeUtil.IsOverrideBrick(nextBlock) ? BlockType.UDBrick : BlockType.Brick;
+                        // The grid cell becomes Solid (an undiggable brick to stand on) where
+                        // IsOverrideBrick holds, and Space for the others (gold, exit, starts...),
+                        // which are entered. The real type is kept only in SpecialL2Blocks.
+                        Blocks[x, y] = BlockTypeUtil.IsOverrideBrick(nextBlock) ? BlockType.Solid : BlockType.Space;
                     }
                 }
             }
@@ -520,8 +521,8 @@ namespace LodeRunner.Model
             {
                 for (int x = 0; x < Blocks.Width; ++x)
                 {
-                    // Special cells are already bricks at this point, so they receive the row of
-                    // their special tile.
+                    // Override-brick special cells are already Solid at this point, so they receive
+                    // the row of their special tile.
                     if (Blocks[x, y] == BlockType.Space) continue;
 
                     string blockName = GetTileName(Layers[1], x, y);

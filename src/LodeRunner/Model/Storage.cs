@@ -173,6 +173,7 @@ namespace LodeRunner.Model {
             r.ReadProperty("SoundMute", out SoundMute, false);
             r.ScanProperty("BGMMute", out BGMMute);
             r.ScanProperty("DpadFix", out DpadFix);
+            r.ScanProperty("InverseEditorCursor", out InverseEditorCursor);
             r.ScanProperty("UseControlGuide", out UseControlGuide);
             r.ReadProperty("UseIndicator", out UseIndicator, true);
             r.ScanProperty("ServerName", out ServerName);

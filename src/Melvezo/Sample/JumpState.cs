@@ -1,7 +1,6 @@
 using Melvezo;
 using System.Collections;
 using ExitGames.Client.Photon;
-using Silvervine.Protocol;
 using UnityEngine;
 
 namespace Melvezo.Sample
