@@ -109,9 +109,55 @@ namespace UnityEngine
 
         public static void Quit() { quitRequested = true; }
 
-        // Nothing is rendered, so there is no picture to capture.
-        public static void CaptureScreenshot(string filename) { }
-        public static void CaptureScreenshot(string filename, int superSize) { }
+        // Nothing is rendered, so the capture is a blank (black) PNG of the screen's size.
+        public static void CaptureScreenshot(string filename) { CaptureScreenshot(filename, 1); }
+        public static void CaptureScreenshot(string filename, int superSize)
+        {
+            int scale = Math.Max(superSize, 1);
+            WriteBlankPng(filename, Screen.width * scale, Screen.height * scale);
+        }
+
+        static void WriteBlankPng(string path, int width, int height)
+        {
+            var pixels = new System.IO.MemoryStream();
+            using (var z = new System.IO.Compression.ZLibStream(pixels, System.IO.Compression.CompressionLevel.Fastest, true))
+            {
+                var row = new byte[1 + width * 3]; // filter byte 0, then RGB zeros
+                for (int y = 0; y < height; y++) z.Write(row, 0, row.Length);
+            }
+            var header = new byte[13];
+            System.Buffers.Binary.BinaryPrimitives.WriteInt32BigEndian(header, width);
+            System.Buffers.Binary.BinaryPrimitives.WriteInt32BigEndian(header.AsSpan(4), height);
+            header[8] = 8; // bit depth
+            header[9] = 2; // truecolour
+            using (var f = System.IO.File.Create(path))
+            {
+                f.Write(new byte[] { 137, 80, 78, 71, 13, 10, 26, 10 });
+                WritePngChunk(f, "IHDR", header);
+                WritePngChunk(f, "IDAT", pixels.ToArray());
+                WritePngChunk(f, "IEND", new byte[0]);
+            }
+        }
+
+        static void WritePngChunk(System.IO.Stream s, string type, byte[] data)
+        {
+            var buf = new byte[4];
+            System.Buffers.Binary.BinaryPrimitives.WriteInt32BigEndian(buf, data.Length);
+            s.Write(buf);
+            var body = new byte[4 + data.Length];
+            System.Text.Encoding.ASCII.GetBytes(type, 0, 4, body, 0);
+            data.CopyTo(body, 4);
+            s.Write(body);
+            uint crc = 0xFFFFFFFFu;
+            foreach (byte b in body)
+            {
+                crc ^= b;
+                for (int k = 0; k < 8; k++)
+                    crc = (crc & 1) != 0 ? (crc >> 1) ^ 0xEDB88320u : crc >> 1;
+            }
+            System.Buffers.Binary.BinaryPrimitives.WriteUInt32BigEndian(buf, ~crc);
+            s.Write(buf);
+        }
 
         internal static void RaiseLog(string condition, string stackTrace, LogType type, bool mainThread)
         {

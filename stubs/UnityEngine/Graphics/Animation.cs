@@ -77,8 +77,30 @@ namespace UnityEngine
         public virtual void OnStateExit(Animator animator, AnimatorStateInfo stateInfo, int layerIndex) { }
     }
 
+    public class AnimatorControllerParameter
+    {
+        public string name { get; set; } = "";
+        public int nameHash { get { return Animator.StringToHash(name); } }
+    }
+
     public class Animator : Behaviour
     {
+        // The hash of a name: CRC-32 of its UTF-8 bytes.
+        public static int StringToHash(string name)
+        {
+            uint crc = 0xFFFFFFFFu;
+            foreach (byte b in System.Text.Encoding.UTF8.GetBytes(name ?? ""))
+            {
+                crc ^= b;
+                for (int k = 0; k < 8; k++)
+                    crc = (crc & 1) != 0 ? (crc >> 1) ^ 0xEDB88320u : crc >> 1;
+            }
+            return (int)~crc;
+        }
+
+        // The placeholder animator has no controller, so it has no parameters.
+        public AnimatorControllerParameter[] parameters { get { return new AnimatorControllerParameter[0]; } }
+
         string stateName;
         float stateStartTime;
 
