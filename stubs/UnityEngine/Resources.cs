@@ -56,8 +56,15 @@ namespace UnityEngine
             path = path.Replace('\\', '/').Trim('/');
 
             Type kind = typeof(GameObject).IsAssignableFrom(type) || typeof(Component).IsAssignableFrom(type) ? typeof(GameObject) : type;
-            if (kind == typeof(Object) && FindFile(path) == null)
-                kind = typeof(GameObject);
+            if (kind == typeof(Object))
+            {
+                // An untyped load takes its kind from the file: a blank placeholder file (e.g. Mat_X.mat) stands for art.
+                string file = FindFile(path);
+                if (file == null)
+                    kind = typeof(GameObject);
+                else if (Path.GetExtension(file) == ".mat")
+                    kind = typeof(Material);
+            }
             if (!loaded.TryGetValue((path, kind), out Object asset) || !asset)
             {
                 asset = LoadAsset(path, kind);
