@@ -2,7 +2,6 @@ using Melvezo;
 using LodeRunner;
 using LodeRunner.Common;
 using LodeRunner.Model;
-using Silvervine;
 using System;
 using System.Collections;
 using System.Collections.Generic;

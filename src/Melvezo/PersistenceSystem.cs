@@ -1,7 +1,5 @@
 using System.Threading;
 using UnityEngine;
-using Silvervine.Client;
-using Silvervine.Protocol;
 
 namespace Melvezo
 {

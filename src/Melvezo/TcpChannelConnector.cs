@@ -50,7 +50,10 @@ namespace Melvezo
             ServerName = serverName;
             TargetPort = port;
             TargetId = id;
-            connectChore = Chore.Execute(this.ConnectChore);
+            // Assigned before it runs: a connect that fails at once finishes the chore inside
+            // Execute, and its own 'connectChore = null' must not be overwritten afterwards.
+            connectChore = Chore.Create(this.ConnectChore);
+            connectChore.Execute();
 
             return true;
         }
