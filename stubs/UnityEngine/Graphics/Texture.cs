@@ -35,6 +35,8 @@ namespace UnityEngine
         // A blank (0x0) texture, as the placeholder for texture art this repository does not hold.
         Texture2D() : this(0, 0) { }
 
+        // Also how a texture is filled from an asset's JSON ({"width":..,"height":..}): a blank texture of that size.
+        [Newtonsoft.Json.JsonConstructor]
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
 
         public Texture2D(int width, int height, TextureFormat format, bool mipChain)
