@@ -22,6 +22,34 @@ static class Harness {
 		boot.SetActive(true);
 	}
 
+	/// <summary>
+	/// The whole game, as the start boots it: LodeRunnerBootstrap registers every module and
+	/// AppStateModule begins in Loading. Frames are stepped until the Title state. Config keys
+	/// that are read later (at their use) can be set in GameSystem.Config after this.
+	/// </summary>
+	public static void BootGame() {
+		Reset();
+		GameObject boot = new GameObject("InitialExecution");
+		boot.SetActive(false);
+		boot.AddComponent<LastExecution>();
+		boot.AddComponent<InitialExecution>().BootstrapName = "LodeRunnerBootstrap";
+		boot.SetActive(true);
+		StepUntil(() => AppStateModule.GetState() == AppStateModule.State.Title, 600);
+	}
+
+	/// <summary>
+	/// Steps frames until the condition holds; fails after the given number of frames.
+	/// </summary>
+	public static void StepUntil(System.Func<bool> condition, int maxFrames = 600, float dt = Frame) {
+		for(int i = 0; i < maxFrames; i++) {
+			if(condition()) {
+				return;
+			}
+			PlayerLoop.Step(dt);
+		}
+		Xunit.Assert.True(condition(), "condition not reached in " + maxFrames + " frames");
+	}
+
 	public static void Reset() {
 		GameSystem.Cleanup();
 		PlayerLoop.Reset();
