@@ -47,7 +47,9 @@ namespace Melvezo
                 else if (node.Length > 0)
                 {
                     // 큰 따옴표로 시작하는지 체크 // 닫히지 않으면 다음 조각들도 그만큼 반복해야 하기 때문에 캐치.
-                    if (node[0] == '"')
+                    if (node.Length > 1 && node[0] == '"' && node[node.Length - 1] == '"')
+                        parts[overwriteIndex] = node.Substring(1, node.Length - 2);
+                    else if (node[0] == '"')
                     {
                         quoteBeginIndex = overwriteIndex;
                     }
