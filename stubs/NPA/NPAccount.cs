@@ -1,4 +1,4 @@
-// Stand-in for the platform sign-in SDK (NPA): no account service is reachable, so sign-in requests answer "not signed in" on the next frame.
+// Stand-in for the platform sign-in SDK (NPA): no account service is reachable, so sign-in requests answer "not signed in" on the next frame (a test may set a signed-in account: SignedInForTests).
 using System;
 using System.Collections.Generic;
 using SimpleJSON;
@@ -58,25 +58,36 @@ namespace NPA
         static NPAccount instance;
         public static NPAccount Instance { get { return instance ?? (instance = new NPAccount()); } }
 
+        /// <summary>
+        /// For tests only: a test's own call may set a signed-in account here (a run, config or start never does); while it
+        /// is set, sign-in requests succeed with it. Null (the default) answers "not signed in".
+        /// </summary>
+        public static SignedInAccount SignedInForTests;
+
+        public class SignedInAccount
+        {
+            public string Npsn, NpToken, Name;
+        }
+
         NPLocale locale = NPLocale.EN_US;
 
-        public NPLoginType GetLoginType() { return NPLoginType.NPLoginTypeNotLogined; }
+        public NPLoginType GetLoginType() { return SignedInForTests != null ? NPLoginType.NPLoginTypeGuest : NPLoginType.NPLoginTypeNotLogined; }
         public bool IsEnableGamePlatform() { return false; }
         public NPCountry getCountry() { return NPCountry.Unknown; }
         public NPLocale getLocale() { return locale; }
         public void setLocale(NPLocale value) { locale = value; }
         public bool isAuthCrashError(int errorCode) { return false; }
 
-        public void EnterToy(INPListener listener) { Answer(listener, NPRequestTypeTag.NPRequestTypeEnterToy, NPErrorCode.CODE_NOT_SIGNED_IN); }
-        public void Login(INPListener listener) { Answer(listener, NPRequestTypeTag.NPRequestTypeLogin, NPErrorCode.CODE_NOT_SIGNED_IN); }
+        public void EnterToy(INPListener listener) { Answer(listener, NPRequestTypeTag.NPRequestTypeEnterToy, SignInAnswer()); }
+        public void Login(INPListener listener) { Answer(listener, NPRequestTypeTag.NPRequestTypeLogin, SignInAnswer()); }
         public void Login(NPLoginType loginType, INPListener listener)
         {
             var tag = loginType == NPLoginType.NPLoginTypeGuest ? NPRequestTypeTag.NPRequestTypeLoginWithGuest
                 : loginType == NPLoginType.NPLOginTypeGameCenter ? NPRequestTypeTag.NPRequestTypeLoginWithGameCenter
                 : NPRequestTypeTag.NPRequestTypeLogin;
-            Answer(listener, tag, NPErrorCode.CODE_NOT_SIGNED_IN);
+            Answer(listener, tag, SignInAnswer());
         }
-        public void GetUserInfo(INPListener listener) { Answer(listener, NPRequestTypeTag.NPRequestTypeGetUserInfo, NPErrorCode.CODE_NOT_SIGNED_IN); }
+        public void GetUserInfo(INPListener listener) { Answer(listener, NPRequestTypeTag.NPRequestTypeGetUserInfo, SignInAnswer()); }
         public void ShowAccountMenu(INPListener listener) { Answer(listener, NPRequestTypeTag.NPRequestTypeShowAccountMenu, NPErrorCode.CODE_NOT_SIGNED_IN); }
         public void Logout(INPListener listener) { Answer(listener, NPRequestTypeTag.NPRequestTypeLogout, NPErrorCode.Success); }
         public void showAchievement(INPListener listener) { Answer(listener, NPRequestTypeTag.NPRequestTypeGameServiceScreen, NPErrorCode.CODE_NOT_SIGNED_IN); }
@@ -88,6 +99,11 @@ namespace NPA
         public void pushInit(INPListenerType listener, string senderId) { }   // no notifications ever arrive
         public void ShowPlate(int platformCode, NPCSInfo fields) { }            // nothing to draw
 
+        static NPErrorCode SignInAnswer()
+        {
+            return SignedInForTests != null ? NPErrorCode.Success : NPErrorCode.CODE_NOT_SIGNED_IN;
+        }
+
         void Answer(INPListener listener, NPRequestTypeTag tag, NPErrorCode code)
         {
             var result = new NPResult { errorCode = (int)code, requestTag = tag };
@@ -95,6 +111,18 @@ namespace NPA
             var json = new JSONClass();
             json["errorCode"] = new JSONData(result.errorCode.ToString());
             json["errorText"] = new JSONData(result.errorText);
+            SignedInAccount account = SignedInForTests;
+            if (code == NPErrorCode.Success && account != null)
+            {
+                // the account's user info, as GetUserInfo answers it
+                var info = new JSONClass();
+                info["npsn"] = new JSONData(account.Npsn);
+                info["npToken"] = new JSONData(account.NpToken);
+                var user = new JSONClass();
+                user["name"] = new JSONData(account.Name);
+                info["npsnUserInfo"] = user;
+                json["result"] = info;
+            }
             result.resultJson = json;
             PluginRunner.Ensure();
             PluginRunner.Post(() => listener.OnResult(result));
