@@ -224,7 +224,8 @@ public class ServerModule : Module
 			return;
 		}
 
-		KeyValueLine kvl = new KeyValueLine(msg.Details[0]);
+		// A refused handshake carries no details (SSEModule.HandshakeFailed), so the reason reads as Unknown.
+		KeyValueLine kvl = new KeyValueLine(msg.Details != null && msg.Details.Count > 0 ? msg.Details[0] : null);
 		Protocol.LoginResponse response = kvl.GetEnum<Protocol.LoginResponse>("LoginResponse", Protocol.LoginResponse.Unknown);
 		switch (response)
 		{

@@ -176,10 +176,9 @@ public class UserMapStorageModule : Module
 			}
 			serverReq.Map.Data = s3Req.UTF8StringData;
 		}
-		else
+		else if (!needUpdate)
 		{
-			// This branch also runs when the server reply already carries data. In that case
-			// prevMap may be null and is dereferenced here.
+			// Only an unchanged local copy is reused; data carried in the server's reply is kept.
 			serverReq.Map.Data = prevMap.Data;
 		}
 
