@@ -22,6 +22,7 @@ using LodeRunner.Common;
 using LodeRunner.Protocol;
 using Melvezo;
 using SilvervineServerEngine;
+using static SilvervineServerEngine.Framing;
 
 namespace StandInServer
 {
@@ -495,68 +496,6 @@ namespace StandInServer
             };
             req.Progress = user.Progress;
             return true;
-        }
-
-        // ---- framing (as stubs/Silvervine/Connection.cs) ----
-
-        static void WriteFrame(Stream stream, byte kind, byte[] payload)
-        {
-            var frame = new byte[5 + payload.Length];
-            BitConverter.TryWriteBytes(new Span<byte>(frame, 0, 4), payload.Length + 1);
-            if (!BitConverter.IsLittleEndian) Array.Reverse(frame, 0, 4);
-            frame[4] = kind;
-            Buffer.BlockCopy(payload, 0, frame, 5, payload.Length);
-            stream.Write(frame, 0, frame.Length);
-        }
-
-        // Returns null at a clean end of stream.
-        static byte[] ReadFrame(Stream stream, out byte kind)
-        {
-            kind = 0;
-            var head = new byte[4];
-            if (!ReadExactly(stream, head, 4))
-                return null;
-            if (!BitConverter.IsLittleEndian) Array.Reverse(head, 0, 4);
-            int length = BitConverter.ToInt32(head, 0);
-            if (length < 1)
-                throw new IOException("bad frame length " + length);
-            var body = new byte[length];
-            if (!ReadExactly(stream, body, length))
-                throw new EndOfStreamException();
-            kind = body[0];
-            var payload = new byte[length - 1];
-            Buffer.BlockCopy(body, 1, payload, 0, payload.Length);
-            return payload;
-        }
-
-        static bool ReadExactly(Stream stream, byte[] buf, int count)
-        {
-            int read = 0;
-            while (read < count)
-            {
-                int n = stream.Read(buf, read, count - read);
-                if (n <= 0)
-                {
-                    if (read == 0) return false;
-                    throw new EndOfStreamException();
-                }
-                read += n;
-            }
-            return true;
-        }
-
-        static void WriteStrings(BinaryWriter w, List<string> list)
-        {
-            w.Write(list.Count);
-            foreach (string s in list) w.Write(s ?? "");
-        }
-
-        static List<string> ReadStrings(BinaryReader r)
-        {
-            int n = r.ReadInt32();
-            var list = new List<string>(n);
-            for (int i = 0; i < n; i++) list.Add(r.ReadString());
-            return list;
         }
     }
 }

@@ -16,6 +16,9 @@ using System.IO;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
+using static SilvervineServerEngine.Framing;
+
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("Server")]
 
 namespace SilvervineServerEngine
 {
@@ -260,10 +263,12 @@ namespace SilvervineServerEngine
         {
             events.Enqueue(() => callback.DebugLog(lv, msg));
         }
+    }
 
-        // ---- framing ----
-
-        static void WriteFrame(Stream stream, byte kind, byte[] payload)
+    // The frame layout above, shared with the stand-in server (stubs/Server).
+    internal static class Framing
+    {
+        internal static void WriteFrame(Stream stream, byte kind, byte[] payload)
         {
             var frame = new byte[5 + payload.Length];
             BitConverter.TryWriteBytes(new Span<byte>(frame, 0, 4), payload.Length + 1);
@@ -274,7 +279,7 @@ namespace SilvervineServerEngine
         }
 
         // Returns null at a clean end of stream.
-        static byte[] ReadFrame(Stream stream, out byte kind)
+        internal static byte[] ReadFrame(Stream stream, out byte kind)
         {
             kind = 0;
             var head = new byte[5];
@@ -293,7 +298,7 @@ namespace SilvervineServerEngine
             return payload;
         }
 
-        static bool ReadExactly(Stream stream, byte[] buf, int count)
+        internal static bool ReadExactly(Stream stream, byte[] buf, int count)
         {
             int read = 0;
             while (read < count)
@@ -309,14 +314,14 @@ namespace SilvervineServerEngine
             return true;
         }
 
-        static void WriteStrings(BinaryWriter w, List<string> list)
+        internal static void WriteStrings(BinaryWriter w, List<string> list)
         {
             w.Write(list == null ? 0 : list.Count);
             if (list != null)
                 foreach (string s in list) w.Write(s ?? "");
         }
 
-        static List<string> ReadStrings(BinaryReader r)
+        internal static List<string> ReadStrings(BinaryReader r)
         {
             int n = r.ReadInt32();
             var list = new List<string>(n);
