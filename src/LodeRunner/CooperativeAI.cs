@@ -92,6 +92,9 @@ namespace LodeRunner
 			if(guardPos.TaxiDistance(targetPos) <= 2)
 			{
 				path.GuardAware = false;
+				// The runner's tile, left as an obstacle by an earlier flanking search, is cleared so
+				// the direct path can reach it.
+				path.CustomObstacle = TileMap.INVALID_POS;
 				path.Aspect = guard.GetMoveAspect();
 				SearchPath(pathFinder, path, guardPos, targetPos);
 				searchSkipCount = 0;
