@@ -158,7 +158,7 @@ namespace LodeRunner
             }
 
             var sprite = lightTransform.GetComponent<tk2dSprite>();
-            if (sprite == null)
+            if (sprite == null || sprite.CurrentSprite == null)
             {
                 UnityEngine.Debug.LogWarning("Sprite not found. " + blockType);
                 return false;

@@ -1,4 +1,4 @@
-// Stand-in for 2D Toolkit's sprite collection and its loader (tk2dSpriteCollectionData, tk2dSystem): the sprite art is absent, so a collection holds no sprites, one blank texture and one blank material.
+// Stand-in for 2D Toolkit's sprite collection and its loader (tk2dSpriteCollectionData, tk2dSystem): the sprite art is absent, so a collection holds only the sprite names listed in its JSON resource (none without one), one blank texture and one blank material.
 using UnityEngine;
 
 public class tk2dSpriteCollectionData : MonoBehaviour
@@ -73,9 +73,31 @@ public class tk2dSpriteCollectionData : MonoBehaviour
 
 public static class tk2dSystem
 {
-	/// <summary>Loads a collection by name from the resources (a blank placeholder when its art is absent).</summary>
+	class SpriteList
+	{
+		public string[] spriteNames;
+	}
+
+	/// <summary>
+	/// Loads a collection by name from the resources (a blank placeholder when its art is absent). A collection's
+	/// sprites are named by the JSON resource of the same name, {"spriteNames": [...]}, ids in list order.
+	/// </summary>
 	public static T LoadResourceByName<T>(string name) where T : Object
 	{
-		return Resources.Load<T>(name);
+		T asset = Resources.Load<T>(name);
+		var data = asset as tk2dSpriteCollectionData;
+		if (data != null && data.spriteDefinitions.Length == 0)
+		{
+			var list = Resources.Load<TextAsset>(name);
+			if (list != null)
+			{
+				var names = Newtonsoft.Json.JsonConvert.DeserializeObject<SpriteList>(list.text).spriteNames;
+				var defs = new tk2dSpriteDefinition[names.Length];
+				for (int i = 0; i < names.Length; ++i)
+					defs[i] = new tk2dSpriteDefinition { name = names[i], material = data.materials[0] };
+				data.spriteDefinitions = defs;
+			}
+		}
+		return asset;
 	}
 }
