@@ -34,6 +34,17 @@ public class EditorTests {
 			.Select(e => e.GetType().Name + "@" + e.Pos).OrderBy(s => s, System.StringComparer.Ordinal).ToArray();
 	}
 
+	// WaitFor.Seconds and the exit's DateTime clock measure wall-clock time (the engine stand-in's
+	// realtimeSinceStartup is a real clock), so frames are stepped while real time passes.
+	static void StepWhileTimePasses(System.Func<bool> condition, double maxSeconds = 10) {
+		var clock = System.Diagnostics.Stopwatch.StartNew();
+		while (!condition() && clock.Elapsed.TotalSeconds < maxSeconds) {
+			Harness.Step();
+			System.Threading.Thread.Sleep(2);
+		}
+		Assert.True(condition(), "condition not reached in " + maxSeconds + " s");
+	}
+
 	static void Press(KeyCode key) {
 		Input.SetKey(key, true);
 		Harness.Step();
@@ -158,14 +169,16 @@ public class EditorTests {
 		Assert.Equal(30, saved.Height);
 		Assert.StartsWith("Slot_3_", saved.Title);
 		Assert.NotEqual(default(HashValue128), saved.Hash);
-		Assert.False(saved.IsClearable);
 
 		ExitToTitle();
 		domain = EnterEditor(3);
 		Assert.Equal(edited, Installed());
 
-		// Saving the reopened map unchanged gives the same data and hash.
+		// Saving the reopened map unchanged gives the same data and hash; a save always drops the
+		// clearable mark.
+		saved.IsClearable = true;
 		domain.Save();
+		Assert.False(Storage.UserMaps[3].IsClearable);
 		Assert.Equal(saved.Data, Storage.UserMaps[3].Data);
 		Assert.Equal(saved.Hash, Storage.UserMaps[3].Hash);
 
@@ -190,10 +203,15 @@ public class EditorTests {
 		Assert.True(AppStateModule.IsTestPlay());
 		Assert.Equal("UserStage_1", EntitySystem.GetInstance<TileMap>().Data.Name);
 
-		// The runner's exit, as BasicRunner reports it when its exit motion completes.
-		new Runner.Exited().Dispatch();
-		Harness.Step(10);
-		Assert.True(Storage.UserMaps[1].IsClearable);
+		// No gold: the first move opens the exit (StageDirector's door chore), then the runner walks
+		// right along the floor into it.
+		var stage = EntitySystem.GetInstance<Stage>();
+		var exit = EntitySystem.GetInstance<Exit>();
+		Press(KeyCode.RightArrow);
+		StepWhileTimePasses(() => exit.CurrentState == Exit.State.Opened && stage.TimeScale == 1f);
+		Input.SetKey(KeyCode.RightArrow, true);
+		Harness.StepUntil(() => Storage.UserMaps[1].IsClearable, 1200);
+		Input.SetKey(KeyCode.RightArrow, false);
 
 		// Leaving the test play returns to the editor on the same slot.
 		AppStateModule.Exit();
