@@ -25,14 +25,20 @@ namespace Melvezo {
 		}
 
 		/// <summary>
-		/// The first descendant (depth first, children in order) with the name, or null.
+		/// The first descendant (depth first, children in order) with the name, or null. Under a
+		/// placeholder, a missing name resolves as Transform.Find does (a placeholder child).
 		/// </summary>
 		public static Transform FindChildByName(this Transform tr, string name) {
+			Transform found = FindDescendantByName(tr, name);
+			return found != null ? found : tr.Find(name);
+		}
+
+		static Transform FindDescendantByName(Transform tr, string name) {
 			for (int i = 0; i < tr.childCount; ++i) {
 				Transform child = tr.GetChild(i);
 				if (child.name == name)
 					return child;
-				Transform found = child.FindChildByName(name);
+				Transform found = FindDescendantByName(child, name);
 				if (found != null)
 					return found;
 			}
