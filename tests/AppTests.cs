@@ -273,4 +273,47 @@ public class AppTests {
 		output.WriteLine(start + " -> " + runner.Pos);
 		Assert.True(runner.Pos.x > start.x);
 	}
+
+	[Fact]
+	public void FailedChampionshipRetriesWithGoldAndTheAdPathGivesANotice() {
+		BootStage(1001);
+		var probe = AddProbe();
+		new Stage.Finished { Cleared = false, StageNumber = 1001 }.Dispatch();
+		Seconds(2.2f);
+
+		// No ad ever loads: the ad button ends in notice id1803 and the widget waits again.
+		Click("StagePanel/RestartButton_Ad");
+		WaitUntil(() => NoticeText == I17N.GetText("id1803"));
+		NotificationUIModule.Cancel();
+		Seconds(0.5f);
+
+		Click("StagePanel/RestartButton_Gold");
+		WaitUntil(() => NoticeText == I17N.GetText("id1647"));
+		NotificationUIModule.Cancel();
+		Seconds(0.5f);
+		Assert.Equal(0, probe.Initialized);
+
+		Storage.AccGoldCollected = StageOptions.ChampionStageRetryCost + 1;
+		Click("StagePanel/RestartButton_Gold");
+		WaitUntil(() => probe.Initialized > 0, 4);
+		Assert.Equal(1, Storage.AccGoldCollected);
+		Assert.Equal(1001, Domain.Stage.Number);
+	}
+
+	[Fact]
+	public void ForceClearShowsTheScoreAndNextStageGoesOn() {
+		BootStage(1);
+		var probe = AddProbe();
+		Domain.Stage.Resume();
+		Click("DebugPanel/StageClearButton");
+		int score = Domain.ScoreCalculator.Score;
+		var labels = UIHelper.GetWidgetArray<UILabel>("UIRoot/StagePanel/GameClearWidget/Info/Score/GoldLabel", 8);
+		WaitUntil(() => string.Concat(System.Array.ConvertAll(labels, l => l.text)) == score.ToString("00000000"), 6);
+
+		WaitUntil(() => GameObjectEx.Find("UIRoot/StagePanel/GameClearWidget/NextStageButton").activeSelf, 6);
+		Seconds(0.3f);
+		Click("StagePanel/NextStageButton");
+		WaitUntil(() => probe.Initialized > 0, 6);
+		Assert.Equal(2, Domain.Stage.Number);
+	}
 }
