@@ -262,7 +262,7 @@ public class AppTests {
 	}
 
 	[Fact]
-	public void KeyboardMovesAndDigs() {
+	public void ArrowKeyMovesTheRunner() {
 		BootStage(1);
 		var runner = EntitySystem.GetInstance<Runner>();
 		Vector2 start = runner.Pos;
