@@ -11,9 +11,11 @@ using Xunit.Abstractions;
 /// Screen, input and dev-tool jobs of the whole game (Harness.BootGame), driven by the messages their
 /// buttons and keys send: UIAssistant.Clicked/StateChanged with the button's filter, InputModule.KeyDowned.
 /// </summary>
-public class AppTests {
+public class AppTests : System.IDisposable {
 	readonly ITestOutputHelper output;
 	public AppTests(ITestOutputHelper output) { this.output = output; }
+	// Storage's defaults leave the static gold count as it was; gold given here must not reach later tests.
+	public void Dispose() { Storage.AccGoldCollected = 0; }
 
 	// Catches what a later handler dispatches, as the screen it opens would receive it.
 	class Probe : Module {
@@ -315,5 +317,68 @@ public class AppTests {
 		Click("StagePanel/NextStageButton");
 		WaitUntil(() => probe.Initialized > 0, 6);
 		Assert.Equal(2, Domain.Stage.Number);
+	}
+
+	[Fact]
+	public void ZAndXKeysDigLeftAndRight() {
+		BootStage(9101);
+		// The "MeltingTile" prefab asset carries a ProgressMaskedSprite; placeholders carry none.
+		Resources.Load<GameObject>("MeltingTile").AddComponent<ProgressMaskedSprite>();
+		var map = EntitySystem.GetInstance<TileMap>();
+		var runner = EntitySystem.GetInstance<Runner>();
+		Harness.Step(15);
+		// The runner stands at (1, 5) on a brick floor.
+		foreach (var (key, hole) in new[] { (KeyCode.Z, new PointI(0, 6)), (KeyCode.X, new PointI(2, 6)) }) {
+			Input.SetKey(key, true);
+			Harness.StepUntil(() => map.GetBlock(hole) == BlockType.Hole, 60);
+			Input.SetKey(key, false);
+			Harness.StepUntil(() => runner.IsIdle(), 120);
+		}
+		Assert.Equal(new Vector2(1, 5), runner.Pos);
+	}
+
+	// A touch on the screen widget at a map position, as NGUI reports it: the event position, then press and release.
+	static void Tap(Vector2 mapPos) {
+		UICamera.lastEventPosition = GameObjectEx.Find<Camera>("2DRoot/Camera").WorldToScreenPoint(Coordinates.MapToWorld(mapPos));
+		GameSystem.Dispatch(new UIAssistant.Pressed(), "ScreenPanel/ScreenWidget");
+		GameSystem.Dispatch(new UIAssistant.Released(), "ScreenPanel/ScreenWidget");
+		Harness.Step(2);
+	}
+
+	[Fact]
+	public void TappingATileTwiceInTouchModeWalksTheRunnerThere() {
+		BootStage(9101);
+		var runner = EntitySystem.GetInstance<Runner>();
+		// Pausing hands control to touch mode; the first tap shows the route, the second confirms it.
+		Click("StagePanel/PausePlayButton");
+		Harness.Step(2);
+		Tap(new Vector2(3.5f, 5.5f));
+		Tap(new Vector2(3.5f, 5.5f));
+		Harness.StepUntil(() => runner.Pos == new Vector2(3, 5), 600);
+	}
+
+	[Fact]
+	public void ClearWidgetExitButtonLeavesAndTheLastChampionshipCelebratesItsUnlocks() {
+		void ClearAndWaitForTheNextButton(int stage) {
+			BootStage(stage);
+			Click("DebugPanel/StageClearButton");
+			WaitUntil(() => GameObjectEx.Find("UIRoot/StagePanel/GameClearWidget/NextStageButton").activeSelf, 6);
+			Seconds(0.3f);
+		}
+		// Each celebration waits for a tap on the screen cover once it has popped in.
+		void TapCoverUntil(System.Func<bool> condition) { WaitUntil(() => { Click("StagePanel/ScreenCover"); return condition(); }, 4); }
+
+		ClearAndWaitForTheNextButton(1);
+		Click("StagePanel/GameClearWidget/ExitButton");
+		WaitUntil(() => State == AppStateModule.State.Title, 4);
+
+		// 1001, the last championship stage, unlocks the classic menu; its next button always exits.
+		ClearAndWaitForTheNextButton(1001);
+		Click("StagePanel/NextStageButton");
+		WaitUntil(() => GameObjectEx.Find<UILabel>("UIRoot/StagePanel/CelebrationWidget/CelebrationText").text == I17N.GetText("id1628"));
+		var allClear = GameObjectEx.Find<UILabel>("UIRoot/StagePanel/CelebrationWidget/AllClearWidget/TextLabel");
+		TapCoverUntil(() => allClear.text == I17N.GetText("id1655") + " " + I17N.GetText("id1657"));
+		TapCoverUntil(() => State == AppStateModule.State.Title);
+		Assert.Contains("Championship_AllClear", Storage.GuidedTutorials);
 	}
 }
