@@ -11,11 +11,10 @@ using Xunit.Abstractions;
 /// Screen, input and dev-tool jobs of the whole game (Harness.BootGame), driven by the messages their
 /// buttons and keys send: UIAssistant.Clicked/StateChanged with the button's filter, InputModule.KeyDowned.
 /// </summary>
-public class AppTests : System.IDisposable {
+public class AppTests {
 	readonly ITestOutputHelper output;
 	public AppTests(ITestOutputHelper output) { this.output = output; }
 	// Storage's defaults leave the static gold count as it was; gold given here must not reach later tests.
-	public void Dispose() { Storage.AccGoldCollected = 0; }
 
 	// Catches what a later handler dispatches, as the screen it opens would receive it.
 	class Probe : Module {
@@ -46,15 +45,6 @@ public class AppTests : System.IDisposable {
 			System.Threading.Thread.Sleep(16);
 			PlayerLoop.Step(Harness.Frame);
 		}
-	}
-
-	static void WaitUntil(System.Func<bool> condition, float maxSeconds = 3) {
-		var clock = System.Diagnostics.Stopwatch.StartNew();
-		while (!condition() && clock.Elapsed.TotalSeconds < maxSeconds) {
-			System.Threading.Thread.Sleep(16);
-			PlayerLoop.Step(Harness.Frame);
-		}
-		Assert.True(condition(), "condition not reached in " + maxSeconds + " s");
 	}
 
 	static void BootStage(int stage) {
@@ -93,7 +83,7 @@ public class AppTests : System.IDisposable {
 		Harness.BootGame();
 		// A single unlocked character skips the card.
 		new StageEntrancePanelController.OpenCall { StageOrder = 2 }.Dispatch();
-		WaitUntil(() => State == AppStateModule.State.Stage);
+		Harness.WaitUntil(() => State == AppStateModule.State.Stage);
 		Assert.Equal(2, AppStateModule.GetLastPlayStage());
 	}
 
@@ -108,7 +98,7 @@ public class AppTests : System.IDisposable {
 		Assert.Equal(AppStateModule.State.Title, State);
 
 		Click("StageEntrancePanel/PlayButton");
-		WaitUntil(() => State == AppStateModule.State.Stage);
+		Harness.WaitUntil(() => State == AppStateModule.State.Stage);
 		Assert.Equal(3, Domain.Stage.Number);
 	}
 
@@ -125,7 +115,7 @@ public class AppTests : System.IDisposable {
 
 		Storage.AccGoldCollected = StageOptions.ChampionStagePlayCost + 5;
 		Click("StageEntrancePanel/PlayButton");
-		WaitUntil(() => State == AppStateModule.State.Stage);
+		Harness.WaitUntil(() => State == AppStateModule.State.Stage);
 		Assert.Equal(5, Storage.AccGoldCollected);
 		Assert.Equal(1001, Domain.Stage.Number);
 	}
@@ -170,7 +160,7 @@ public class AppTests : System.IDisposable {
 		Assert.True(dpad.Active);
 
 		Click("StagePanel/ExitButton");
-		WaitUntil(() => State == AppStateModule.State.Title);
+		Harness.WaitUntil(() => State == AppStateModule.State.Title);
 	}
 
 	[Fact]
@@ -178,11 +168,11 @@ public class AppTests : System.IDisposable {
 		BootStage(2);
 		var probe = AddProbe();
 		Click("OptionPanel/RestartButton");
-		WaitUntil(() => probe.Initialized > 0);
+		Harness.WaitUntil(() => probe.Initialized > 0);
 		Assert.Equal(2, Domain.Stage.Number);
 
 		Click("OptionPanel/QuitButton");
-		WaitUntil(() => State == AppStateModule.State.Title);
+		Harness.WaitUntil(() => State == AppStateModule.State.Title);
 	}
 
 	[Fact]
@@ -285,19 +275,19 @@ public class AppTests : System.IDisposable {
 
 		// No ad ever loads: the ad button ends in notice id1803 and the widget waits again.
 		Click("StagePanel/RestartButton_Ad");
-		WaitUntil(() => NoticeText == I17N.GetText("id1803"));
+		Harness.WaitUntil(() => NoticeText == I17N.GetText("id1803"));
 		NotificationUIModule.Cancel();
 		Seconds(0.5f);
 
 		Click("StagePanel/RestartButton_Gold");
-		WaitUntil(() => NoticeText == I17N.GetText("id1647"));
+		Harness.WaitUntil(() => NoticeText == I17N.GetText("id1647"));
 		NotificationUIModule.Cancel();
 		Seconds(0.5f);
 		Assert.Equal(0, probe.Initialized);
 
 		Storage.AccGoldCollected = StageOptions.ChampionStageRetryCost + 1;
 		Click("StagePanel/RestartButton_Gold");
-		WaitUntil(() => probe.Initialized > 0, 4);
+		Harness.WaitUntil(() => probe.Initialized > 0, 4);
 		Assert.Equal(1, Storage.AccGoldCollected);
 		Assert.Equal(1001, Domain.Stage.Number);
 	}
@@ -310,12 +300,12 @@ public class AppTests : System.IDisposable {
 		Click("DebugPanel/StageClearButton");
 		int score = Domain.ScoreCalculator.Score;
 		var labels = UIHelper.GetWidgetArray<UILabel>("UIRoot/StagePanel/GameClearWidget/Info/Score/GoldLabel", 8);
-		WaitUntil(() => string.Concat(System.Array.ConvertAll(labels, l => l.text)) == score.ToString("00000000"), 6);
+		Harness.WaitUntil(() => string.Concat(System.Array.ConvertAll(labels, l => l.text)) == score.ToString("00000000"), 6);
 
-		WaitUntil(() => GameObjectEx.Find("UIRoot/StagePanel/GameClearWidget/NextStageButton").activeSelf, 6);
+		Harness.WaitUntil(() => GameObjectEx.Find("UIRoot/StagePanel/GameClearWidget/NextStageButton").activeSelf, 6);
 		Seconds(0.3f);
 		Click("StagePanel/NextStageButton");
-		WaitUntil(() => probe.Initialized > 0, 6);
+		Harness.WaitUntil(() => probe.Initialized > 0, 6);
 		Assert.Equal(2, Domain.Stage.Number);
 	}
 
@@ -362,20 +352,20 @@ public class AppTests : System.IDisposable {
 		void ClearAndWaitForTheNextButton(int stage) {
 			BootStage(stage);
 			Click("DebugPanel/StageClearButton");
-			WaitUntil(() => GameObjectEx.Find("UIRoot/StagePanel/GameClearWidget/NextStageButton").activeSelf, 6);
+			Harness.WaitUntil(() => GameObjectEx.Find("UIRoot/StagePanel/GameClearWidget/NextStageButton").activeSelf, 6);
 			Seconds(0.3f);
 		}
 		// Each celebration waits for a tap on the screen cover once it has popped in.
-		void TapCoverUntil(System.Func<bool> condition) { WaitUntil(() => { Click("StagePanel/ScreenCover"); return condition(); }, 4); }
+		void TapCoverUntil(System.Func<bool> condition) { Harness.WaitUntil(() => { Click("StagePanel/ScreenCover"); return condition(); }, 4); }
 
 		ClearAndWaitForTheNextButton(1);
 		Click("StagePanel/GameClearWidget/ExitButton");
-		WaitUntil(() => State == AppStateModule.State.Title, 4);
+		Harness.WaitUntil(() => State == AppStateModule.State.Title, 4);
 
 		// 1001, the last championship stage, unlocks the classic menu; its next button always exits.
 		ClearAndWaitForTheNextButton(1001);
 		Click("StagePanel/NextStageButton");
-		WaitUntil(() => GameObjectEx.Find<UILabel>("UIRoot/StagePanel/CelebrationWidget/CelebrationText").text == I17N.GetText("id1628"));
+		Harness.WaitUntil(() => GameObjectEx.Find<UILabel>("UIRoot/StagePanel/CelebrationWidget/CelebrationText").text == I17N.GetText("id1628"));
 		var allClear = GameObjectEx.Find<UILabel>("UIRoot/StagePanel/CelebrationWidget/AllClearWidget/TextLabel");
 		TapCoverUntil(() => allClear.text == I17N.GetText("id1655") + " " + I17N.GetText("id1657"));
 		TapCoverUntil(() => State == AppStateModule.State.Title);

@@ -34,17 +34,6 @@ public class EditorTests {
 			.Select(e => e.GetType().Name + "@" + e.Pos).OrderBy(s => s, System.StringComparer.Ordinal).ToArray();
 	}
 
-	// WaitFor.Seconds and the exit's DateTime clock measure wall-clock time (the engine stand-in's
-	// realtimeSinceStartup is a real clock), so frames are stepped while real time passes.
-	static void StepWhileTimePasses(System.Func<bool> condition, double maxSeconds = 10) {
-		var clock = System.Diagnostics.Stopwatch.StartNew();
-		while (!condition() && clock.Elapsed.TotalSeconds < maxSeconds) {
-			Harness.Step();
-			System.Threading.Thread.Sleep(2);
-		}
-		Assert.True(condition(), "condition not reached in " + maxSeconds + " s");
-	}
-
 	static void Press(KeyCode key) {
 		Input.SetKey(key, true);
 		Harness.Step();
@@ -208,7 +197,7 @@ public class EditorTests {
 		var stage = EntitySystem.GetInstance<Stage>();
 		var exit = EntitySystem.GetInstance<Exit>();
 		Press(KeyCode.RightArrow);
-		StepWhileTimePasses(() => exit.CurrentState == Exit.State.Opened && stage.TimeScale == 1f);
+		Harness.WaitUntil(() => exit.CurrentState == Exit.State.Opened && stage.TimeScale == 1f, 10);
 		Input.SetKey(KeyCode.RightArrow, true);
 		Harness.StepUntil(() => Storage.UserMaps[1].IsClearable, 1200);
 		Input.SetKey(KeyCode.RightArrow, false);

@@ -148,7 +148,7 @@ public class GameplayTests {
 		Assert.Equal(new[] { "allgold" }, events.Log);
 
 		// StageDirector's exit cut-scene waits in real seconds; the stage runs at 0.01 meanwhile.
-		Harness.StepUntil(() => { System.Threading.Thread.Sleep(10); return exit.CurrentState == Exit.State.Opened && stage.TimeScale == 1f; }, 600);
+		Harness.WaitUntil(() => exit.CurrentState == Exit.State.Opened && stage.TimeScale == 1f, 10);
 		Hold(MoveDirection.Right, () => events.Log.Contains("arrived"));
 		// The exit animation's completion clears the stage.
 		Harness.StepUntil(() => stage.StageState != StageState.Playing, 120);

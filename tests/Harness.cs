@@ -50,8 +50,25 @@ static class Harness {
 		Xunit.Assert.True(condition(), "condition not reached in " + maxFrames + " frames");
 	}
 
+	/// <summary>
+	/// Steps frames while real time passes, for what runs on the wall clock (sockets, HTTP,
+	/// WaitFor.Seconds, DateTime clocks); fails after maxSeconds.
+	/// </summary>
+	public static void WaitUntil(System.Func<bool> condition, double maxSeconds = 5, string what = "condition") {
+		var clock = System.Diagnostics.Stopwatch.StartNew();
+		while(!condition()) {
+			Xunit.Assert.True(clock.Elapsed.TotalSeconds < maxSeconds, what + " not reached in " + maxSeconds + " s");
+			PlayerLoop.Step(Frame);
+			System.Threading.Thread.Sleep(2);
+		}
+	}
+
+	/// <summary>
+	/// A fresh engine and GameSystem, as a new process would have them.
+	/// </summary>
 	public static void Reset() {
 		GameSystem.Cleanup();
+		LodeRunner.Model.Storage.AccGoldCollected = 0;
 		PlayerLoop.Reset();
 		string dir = Path.Combine(Path.GetTempPath(), "melvezo-tests", System.Guid.NewGuid().ToString("N"));
 		Directory.CreateDirectory(dir);

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -16,20 +15,6 @@ using Xunit;
 
 public class NetworkTests {
 	// ---- helpers ---------------------------------------------------------------------------
-
-	/// <summary>
-	/// Steps frames until done() holds; fails the test after ms milliseconds.
-	/// </summary>
-	static void StepUntil(Func<bool> done, string what, int ms = 5000) {
-		var sw = Stopwatch.StartNew();
-		while(!done()) {
-			if(sw.ElapsedMilliseconds > ms) {
-				throw new Xunit.Sdk.XunitException("timed out waiting for " + what);
-			}
-			Harness.Step();
-			Thread.Sleep(1);
-		}
-	}
 
 	static int FreePort() {
 		var l = new TcpListener(IPAddress.Loopback, 0);
@@ -111,7 +96,7 @@ public class NetworkTests {
 		public EditorServer() { Listener.Start(); }
 
 		public void Accept() {
-			StepUntil(() => Listener.Pending(), "the client to connect");
+			Harness.WaitUntil(() => Listener.Pending(), what: "the client to connect");
 			Client = Listener.AcceptTcpClient();
 			Stream = Client.GetStream();
 			Stream.ReadTimeout = 5000;
@@ -141,7 +126,7 @@ public class NetworkTests {
 		byte[] ReadBytes(int n) {
 			var buf = new byte[n];
 			for(int got = 0; got < n;) {
-				StepUntil(() => Client.Client.Poll(0, SelectMode.SelectRead), "data from the client");
+				Harness.WaitUntil(() => Client.Client.Poll(0, SelectMode.SelectRead), what: "data from the client");
 				int r = Stream.Read(buf, got, n - got);
 				if(r == 0) {
 					throw new EndOfStreamException();
@@ -181,7 +166,7 @@ public class NetworkTests {
 		Assert.Equal("EditorCommandProtocol", version.Id);
 		Assert.Equal(server.Protocol.Hash, version.Hash);
 		server.Write(server.Protocol.GetVersionResponseMessage(version));
-		StepUntil(() => client.IsConnected, "the gate to activate");
+		Harness.WaitUntil(() => client.IsConnected, what: "the gate to activate");
 		return client;
 	}
 
@@ -201,7 +186,7 @@ public class NetworkTests {
 			}
 
 			server.Write(new DevCommandManager.ExecuteCommandLineCall { CommandLine = "Greet 3" });
-			StepUntil(() => rec.Commands.Count > 0, "the command to run");
+			Harness.WaitUntil(() => rec.Commands.Count > 0, what: "the command to run");
 			Assert.Equal(new[] { "Greet 3" }, rec.Commands);
 			Assert.True(rec.Messages.OfType<ChannelGate.Activated>().Single().Success);
 		}
@@ -214,7 +199,7 @@ public class NetworkTests {
 			EditorCommandClient client = ConnectEditorClient(server, rec);
 
 			client.Close();
-			StepUntil(() => rec.Count<ChannelMaster.Unregistered>() > 0, "the channel to unregister");
+			Harness.WaitUntil(() => rec.Count<ChannelMaster.Unregistered>() > 0, what: "the channel to unregister");
 			Assert.False(client.IsConnected);
 			Assert.Null(GameSystem.ChannelMaster.Find("EditorCommandServer"));
 
@@ -233,7 +218,7 @@ public class NetworkTests {
 			Assert.IsType<MessageProtocol.Version>(server.Read());
 			server.Write(new MessageProtocol.VersionResponse { Accepted = false });
 
-			StepUntil(() => rec.Count<ChannelMaster.Unregistered>() > 0, "the channel to close");
+			Harness.WaitUntil(() => rec.Count<ChannelMaster.Unregistered>() > 0, what: "the channel to close");
 			Assert.False(rec.Messages.OfType<ChannelGate.Activated>().Single().Success);
 			Assert.False(client.IsConnected);
 			Assert.Null(server.Read());
@@ -251,7 +236,7 @@ public class NetworkTests {
 		// still leave the connector free for the next one.
 		for(int attempt = 1; attempt <= 30; attempt++) {
 			Assert.True(connector.InitiateConnect("127.0.0.1", port, "EditorCommandServer"));
-			StepUntil(() => rec.Count<TcpChannelConnector.Connected>() == attempt, "the connect to fail");
+			Harness.WaitUntil(() => rec.Count<TcpChannelConnector.Connected>() == attempt, what: "the connect to fail");
 			var connected = rec.Messages.OfType<TcpChannelConnector.Connected>().Last();
 			Assert.False(connected.Success);
 			Assert.Null(connected.Channel);
@@ -277,7 +262,7 @@ public class NetworkTests {
 			var req = new HttpModule.DownloadRequest { WebPath = web.Url + "files/data.bin", LocalPath = local, OnProgress = (r, done, total) => calls.Add(done) };
 			bool replied = false;
 			GameSystem.Request(req, r => replied = true);
-			StepUntil(() => replied, "the download");
+			Harness.WaitUntil(() => replied, what: "the download");
 
 			Assert.Equal(LoadSource.Web, req.LoadSource);
 			Assert.Equal(data.Length, req.Size);
@@ -290,7 +275,7 @@ public class NetworkTests {
 			var again = new HttpModule.DownloadRequest { WebPath = req.WebPath, LocalPath = local };
 			replied = false;
 			GameSystem.Request(again, r => replied = true);
-			StepUntil(() => replied, "the cache check");
+			Harness.WaitUntil(() => replied, what: "the cache check");
 			Assert.Equal(LoadSource.LatestCache, again.LoadSource);
 			Assert.Equal(1, web.Count("GET /files/data.bin"));
 			Assert.Equal(1, web.Count("HEAD /files/data.bin"));
@@ -307,7 +292,7 @@ public class NetworkTests {
 			var down = new HttpModule.DownloadRequest { WebPath = web.Url + "missing.bin", LocalPath = local };
 			bool replied = false;
 			GameSystem.Request(down, r => replied = true);
-			StepUntil(() => replied, "the failed download");
+			Harness.WaitUntil(() => replied, what: "the failed download");
 			Assert.False(down.Success);
 			Assert.False(File.Exists(local));
 
@@ -317,7 +302,7 @@ public class NetworkTests {
 			var load = new HttpModule.LoadRequest { WebPath = web.Url + "missing.txt", LocalCachePath = cache, FallbackToCache = true };
 			string text = null;
 			GameSystem.Request(load, r => text = r.UTF8StringData);
-			StepUntil(() => text != null, "the fallback load");
+			Harness.WaitUntil(() => text != null, what: "the fallback load");
 			Assert.Equal(LoadSource.OfflineCache, load.LoadSource);
 			Assert.Equal("cached", text);
 		}
@@ -331,7 +316,7 @@ public class NetworkTests {
 		var req = DLCModule.MakeBundleLoadRequest(GameSystem.Config["BundlePath"]);
 		bool replied = false;
 		GameSystem.Request(req, r => replied = true);
-		StepUntil(() => replied, "the DLC load");
+		Harness.WaitUntil(() => replied, what: "the DLC load");
 		return req;
 	}
 

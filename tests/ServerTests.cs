@@ -117,25 +117,13 @@ public class ServerTests : IDisposable {
 
 	const int GamePort = 29992;
 
-	/// <summary>Steps frames until done() holds; the connection runs in real time, so the wait is bounded in time.</summary>
-	static void StepUntil(Func<bool> done, string what, int ms = 5000) {
-		var watch = Stopwatch.StartNew();
-		while(!done()) {
-			if(watch.ElapsedMilliseconds > ms) {
-				throw new Xunit.Sdk.XunitException("timed out waiting for " + what);
-			}
-			Harness.Step();
-			Thread.Sleep(1);
-		}
-	}
-
 	/// <summary>Boots the game as the start does, with the connection on in its config.</summary>
 	static void Boot() {
 		Harness.BootGame();
 		GameSystem.Config["ConnectServer"] = "True";
 		GameSystem.Config["ServerIp"] = "127.0.0.1";
 		var toy = GameSystem.FindModule<ToyModule>();
-		StepUntil(() => toy.CurrentAuthStep == ToyModule.AuthStep.None, "the start's sign-in attempt");
+		Harness.WaitUntil(() => toy.CurrentAuthStep == ToyModule.AuthStep.None, what: "the start's sign-in attempt");
 	}
 
 	/// <summary>Signs in as the given account (the stand-in's test switch) and waits for the game's server login.</summary>
@@ -144,7 +132,7 @@ public class ServerTests : IDisposable {
 		Assert.True(GameSystem.FindModule<ToyModule>().Login());
 		var server = GameSystem.FindModule<ServerModule>();
 		var sse = GameSystem.FindModule<SSEModule>();
-		StepUntil(() => sse.IsConnected && server.UserId != null, "server login");
+		Harness.WaitUntil(() => sse.IsConnected && server.UserId != null, what: "server login");
 		return server;
 	}
 
@@ -157,7 +145,7 @@ public class ServerTests : IDisposable {
 	static T Ask<T>(T req, object filter = null) where T : RequestBase {
 		bool answered = false;
 		GameSystem.Request(req, r => answered = true, filter);
-		StepUntil(() => answered, "the reply to " + typeof(T).Name);
+		Harness.WaitUntil(() => answered, what: "the reply to " + typeof(T).Name);
 		return req;
 	}
 
@@ -204,7 +192,7 @@ public class ServerTests : IDisposable {
 			UnityEngine.Application.logMessageReceived += onLog;
 			try {
 				Assert.True(toy.Login());
-				StepUntil(() => logs.Exists(l => l.StartsWith("Server login failed")), "the refusal");
+				Harness.WaitUntil(() => logs.Exists(l => l.StartsWith("Server login failed")), what: "the refusal");
 			} finally {
 				UnityEngine.Application.logMessageReceived -= onLog;
 			}
@@ -302,7 +290,7 @@ public class ServerTests : IDisposable {
 			Boot();
 			Assert.NotEqual(12, Storage.NormalStageReached);
 			LogIn("npsn-1");
-			StepUntil(() => Storage.NormalStageReached == 12, "the title's progress sync");
+			Harness.WaitUntil(() => Storage.NormalStageReached == 12, what: "the title's progress sync");
 		}
 	}
 
