@@ -14,7 +14,6 @@ using Xunit.Abstractions;
 public class AppTests {
 	readonly ITestOutputHelper output;
 	public AppTests(ITestOutputHelper output) { this.output = output; }
-	// Storage's defaults leave the static gold count as it was; gold given here must not reach later tests.
 
 	// Catches what a later handler dispatches, as the screen it opens would receive it.
 	class Probe : Module {
@@ -52,6 +51,16 @@ public class AppTests {
 		AppStateModule.StartStage(stage);
 		Harness.StepUntil(() => State == AppStateModule.State.Stage, 30);
 		Harness.Step(2);
+	}
+
+	[Fact]
+	public void TitleRunsItsDemoStageWithTheAutoRunner() {
+		Harness.BootGame();
+		Assert.Equal(9001, Domain.Stage.Number);
+		var runner = EntitySystem.GetInstance<Runner>();
+		Vector2 start = runner.Pos;
+		Harness.Step(180);
+		Assert.NotEqual(start, runner.Pos);
 	}
 
 	[Fact]
