@@ -46,10 +46,6 @@ namespace Melvezo {
 			return entries[0];
 		}
 
-		public TKey PeekKey() {
-			return Peek().Key;
-		}
-
 		public TValue PeekValue() {
 			return Peek().Value;
 		}

@@ -33,12 +33,6 @@ namespace DarkTonic.MasterAudio
 		public static float PlaylistVolume { get; private set; } = 1f;
 		public static bool PlaylistsMuted { get; private set; }
 
-		public static float GetGroupVolume(string sType)
-		{
-			float v;
-			return groupVolumes.TryGetValue(sType, out v) ? v : 1f;
-		}
-
 		public static PlaySoundResult PlaySound(string sType, float volumePercentage = 1f, float? pitch = null, float delaySoundTime = 0f, string variationName = null)
 		{
 			return new PlaySoundResult();

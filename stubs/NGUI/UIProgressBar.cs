@@ -90,9 +90,6 @@ public class UIInput : MonoBehaviour
 		}
 	}
 
-	/// <summary>Ends the entry (the Enter key): runs onSubmit.</summary>
-	public void Submit() { Run(onSubmit); }
-
 	void Run(List<EventDelegate> list)
 	{
 		UIInput prev = current;

@@ -61,8 +61,6 @@ namespace UnityEngine.SceneManagement
 
         static Scene NewScene(string name) { return new Scene { handleField = nextHandle++, nameField = name }; }
 
-        public static Scene GetActiveScene() { return active; }
-
         // Loads in the next frame, as the engine does.
         public static void LoadScene(string sceneName, LoadSceneMode mode = LoadSceneMode.Single) { LoadSceneAsync(sceneName, mode); }
 

@@ -128,21 +128,6 @@ namespace UnityEngine
             return children[index];
         }
 
-        public void SetSiblingIndex(int index)
-        {
-            if (parentField == null)
-                return;
-            List<Transform> siblings = parentField.children;
-            siblings.Remove(this);
-            siblings.Insert(Math.Max(0, Math.Min(index, siblings.Count)), this);
-        }
-
-        public void DetachChildren()
-        {
-            foreach (Transform child in children.ToArray())
-                child.SetParent(null, true);
-        }
-
         // Child by name or relative path ("A/B"). Under a placeholder, a missing path is made as blank placeholders.
         public Transform Find(string n)
         {

@@ -39,20 +39,6 @@ namespace tk2dRuntime.TileMap
 			int raw = tiles[y * width + x];
 			return raw == -1 ? tk2dTileFlags.None : (tk2dTileFlags)(raw & FlagMask);
 		}
-
-		/// <summary>Sets the sprite id (-1 clears the cell), keeping the cell's flags.</summary>
-		public void SetTile(int x, int y, int tile)
-		{
-			int i = y * width + x;
-			tiles[i] = tile < 0 ? -1 : (tile & ~FlagMask) | (int)GetTileFlags(x, y);
-		}
-
-		public void SetTileFlags(int x, int y, tk2dTileFlags flags)
-		{
-			int i = y * width + x;
-			if (tiles[i] != -1)
-				tiles[i] = (tiles[i] & ~FlagMask) | ((int)flags & FlagMask);
-		}
 	}
 }
 

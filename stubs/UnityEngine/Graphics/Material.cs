@@ -73,7 +73,6 @@ namespace UnityEngine
         public void SetColor(string name, Color value) { var p = Find(name, true); p.color = value; p.vector = value; }
         public Color GetColor(string name) { var p = Find(name, false); return p != null ? p.color : Color.clear; }
         public void SetVector(string name, Vector4 value) { var p = Find(name, true); p.vector = value; p.color = value; }
-        public Vector4 GetVector(string name) { var p = Find(name, false); return p != null ? p.vector : Vector4.zero; }
         public void SetTexture(string name, Texture value) { Find(name, true).texture = value; }
         public Texture GetTexture(string name) { var p = Find(name, false); return p != null ? p.texture : null; }
 
