@@ -79,9 +79,6 @@ namespace UnityEngine
             transform.rotation = other.transform.rotation;
         }
 
-        // Nothing is drawn.
-        public void Render() { }
-
         // ---- coordinate mappings (camera looks down its local +z) ----
 
         Vector3 ToCameraSpace(Vector3 world)
